@@ -1,0 +1,70 @@
+// Stand-in for the Unity engine: the UI controls (Canvas, CanvasGroup, Selectable, Button,
+// Toggle, Text) and TextMeshPro's text components, written for this project; not Unity's code.
+using UnityEngine.Events;
+
+namespace UnityEngine
+{
+    public class Canvas : Behaviour { }
+
+    public class CanvasGroup : Behaviour
+    {
+        public float alpha = 1f;
+        public bool interactable = true;
+        public bool blocksRaycasts = true;
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public class Selectable : MonoBehaviour
+    {
+        public bool interactable = true;
+
+        // Interactable itself and allowed by every enabled CanvasGroup above it.
+        public bool IsInteractable()
+        {
+            if (!interactable) return false;
+            foreach (var g in GetComponentsInParent<CanvasGroup>(true))
+                if (g.enabled && !g.interactable) return false;
+            return true;
+        }
+    }
+
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent : UnityEvent { }
+        public ButtonClickedEvent onClick = new ButtonClickedEvent();
+    }
+
+    public class Toggle : Selectable
+    {
+        public class ToggleEvent : UnityEvent<bool> { }
+        public ToggleEvent onValueChanged = new ToggleEvent();
+        bool m_isOn;
+        public bool isOn
+        {
+            get => m_isOn;
+            set
+            {
+                if (m_isOn == value) return;
+                m_isOn = value;
+                onValueChanged.Invoke(value);
+            }
+        }
+    }
+
+    public class Text : MonoBehaviour
+    {
+        public virtual string text { get; set; } = "";
+    }
+}
+
+namespace TMPro
+{
+    public class TMP_Text : UnityEngine.MonoBehaviour
+    {
+        public virtual string text { get; set; } = "";
+    }
+
+    public class TextMeshProUGUI : TMP_Text { }
+}
