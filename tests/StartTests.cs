@@ -52,6 +52,7 @@ public class StartTests
         Assert.Contains($"GABP server listening on 127.0.0.1:{port}", RunExample("", file, "listening on"));
         File.WriteAllText(file, "null");
         Assert.Contains("Failed to initialize GABP server", RunExample("", file, "Failed to initialize"));
+        File.Delete(file);
     }
 
     [Fact]
@@ -108,10 +109,11 @@ public class StartTests
     /// <summary>Runs the example as its own process until its log says <paramref name="until"/>; returns the log.</summary>
     private static string RunExample(string args, string bridgeFile, string until)
     {
+        var folder = Directory.CreateTempSubdirectory().FullName;
         var start = new ProcessStartInfo("dotnet", $"\"{typeof(Host).Assembly.Location}\" {args}")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-            WorkingDirectory = Directory.CreateTempSubdirectory().FullName,
+            WorkingDirectory = folder,
         };
         foreach (var name in new[] { "GABP_SERVER_PORT", "GABP_TOKEN", "GABS_GAME_ID", "GABS_BRIDGE_PATH" }) start.Environment.Remove(name);
         if (bridgeFile != null) start.Environment["GABS_BRIDGE_PATH"] = bridgeFile;
@@ -126,6 +128,7 @@ public class StartTests
         Thread.Sleep(300);
         process.StandardInput.Close();
         if (!process.WaitForExit(10000)) process.Kill(true);
+        Directory.Delete(folder, true);
         return Text(log);
     }
 
