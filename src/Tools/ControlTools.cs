@@ -322,8 +322,9 @@ public class ControlTools
 			if (prefab == null) return (object)new { success = false, error = "No prefab '" + name + "'. Use znetscene/search_prefabs." };
 			if (prefab.GetComponent<Character>() == null)
 				return (object)new { success = false, error = "'" + name + "' is not a creature. For items use player/give_item." };
-			// Clamped to 1..20; the log reports the clamped count.
+			// Clamped to 1..20 and 1..10; the log and the answer report the clamped values.
 			amount = Mathf.Clamp(amount, 1, 20);
+			level = Mathf.Clamp(level, 1, 10);
 			Vector3 origin = player.transform.position + player.transform.forward * distance;
 			var spawned = new List<object>();
 			for (int i = 0; i < amount; i++)
