@@ -566,7 +566,7 @@ public class ControlTools
 		// back, the job has finished before the loop starts.
 		bool landLater = false;
 		int abandoned = 0; // main thread skips the queued job if the wait below has given up on it
-		string sent;
+		string sent, owner = null; // owner: who refused, for ownerInControl as OwnerControl.Refusal gives it
 		try
 		{
 			sent = MainThreadDispatcher.Run(() =>
@@ -577,7 +577,7 @@ public class ControlTools
 				return "abandoned"; // caller has already timed out and moved on
 			Player player = Player.m_localPlayer;
 			if (player == null) return "No local player (not in a world).";
-			var busy = OwnerControl.Busy(player, force);
+			var busy = owner = OwnerControl.Busy(player, force);
 			if (busy != null)
 				return $"Not done: the owner is {busy}. Teleporting would take the character away from them. " +
 					   "Ask the owner, then pass force=true to do it anyway.";
@@ -609,7 +609,7 @@ public class ControlTools
 			sent = "The game's main thread did not answer in time (loading screen or paused?); the teleport was cancelled.";
 		}
 		catch (Exception e) { sent = e.GetBaseException().Message; }
-		if (sent != null) return new { success = false, error = sent };
+		if (sent != null) return owner != null ? new { success = false, ownerInControl = owner, error = sent } : (object)new { success = false, error = sent };
 
 		// waiting runs off the main thread so the game keeps loading the new area
 		Stopwatch sw = Stopwatch.StartNew();
