@@ -374,7 +374,7 @@ namespace ValAgentBridge.Tools
       if (n.Length == 1 && char.IsDigit(n[0])) n = "Alpha" + n;   // "1" is not a KeyCode
       // Mouse and joystick codes are rejected because they are not keys. A multi-digit number
       // parses as a raw KeyCode value.
-      return Enum.TryParse(n, true, out key) && key != KeyCode.None && !n.StartsWith("Mouse") && !n.StartsWith("Joystick");
+      return Enum.TryParse(n, true, out key) && key != KeyCode.None && !key.ToString().StartsWith("Mouse") && !key.ToString().StartsWith("Joystick");
     }
 
     /// <summary>Presses the keys on the new Input System device while they are held.</summary>

@@ -80,6 +80,7 @@ internal static class WorldBuilder
         var gui = new GameObject("GUI", typeof(RectTransform));
         var hud = Ui.Panel(gui.transform, "hudroot", true);
         hud.AddComponent<MessageHud>();
+        hud.AddComponent<HotkeyBar>();
         Window<Minimap>(gui, "Minimap");
         Window<InventoryGui>(gui, "InventoryGui");
         Window<Menu>(gui, "Menu");

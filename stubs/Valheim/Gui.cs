@@ -134,6 +134,27 @@ public class MessageHud : MonoBehaviour
     }
 }
 
+// The hotbar on the HUD: a slot button for each place in the inventory's first row; a click
+// equips what lies there.
+public class HotkeyBar : MonoBehaviour
+{
+    private void Awake()
+    {
+        for (int i = 0; i < 8; i++)
+        {
+            int slot = i;
+            Ui.Button(transform, "Slot" + (i + 1), (i + 1).ToString(), () => Use(slot));
+        }
+    }
+
+    private static void Use(int slot)
+    {
+        var player = Player.m_localPlayer;
+        if (player != null)
+            player.EquipItem(player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_gridPos.x == slot && i.m_gridPos.y == 0));
+    }
+}
+
 // The large map: M opens it; the wheel zooms, a left drag pans.
 public class Minimap : MonoBehaviour
 {
