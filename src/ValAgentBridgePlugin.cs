@@ -310,9 +310,9 @@ public static class Inspector
             current = owner.GetType();
         }
         var last = segments[segments.Length - 1];
-        // A numeric last segment is an index only when the owner is a list; otherwise it is used
-        // as a member name.
-        if (int.TryParse(last, out var index) && owner is IList)
+        // A numeric last segment of 0 or more is an index only when the owner is a list; otherwise
+        // it is used as a member name.
+        if (int.TryParse(last, out var index) && index >= 0 && owner is IList)
         {
             return new PathEnd { OwnerType = current, Owner = owner, Index = index };
         }
