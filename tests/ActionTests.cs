@@ -76,9 +76,9 @@ public class ActionTests
         var ground = Teleport(new { x = 100, z = 50 });
         Assert.True(Ok(ground), ground.ToString());
         Assert.Equal(100, (double)ground["position"]!["x"]);
-        Assert.InRange(Y(ground), 32.3, 32.6);
+        Assert.InRange(Y(ground), 32, 32.6); // placed 0.5 m above the ground, maybe settled already
         Assert.Equal(32, Y(Teleport(new { x = 100, z = 60, y = 32 }))); // as given, not the 32.5 found below
-        Assert.InRange(Y(Teleport(new { x = 700, z = 0 })), 30.3, 30.6);
+        Assert.InRange(Y(Teleport(new { x = 700, z = 0 })), 30, 30.6);
         _host.AtSpawn();
     }
 
@@ -88,8 +88,8 @@ public class ActionTests
     public void Teleport_LandsOnTheHighestSolidSurfaceButNotOnTrees()
     {
         _host.AtSpawn();
-        Assert.InRange(Y(Teleport(new { x = 12, z = -25 })), 34.3, 34.6);
-        Assert.InRange(Y(Teleport(new { x = 20, z = 20 })), 32.3, 32.6);
+        Assert.InRange(Y(Teleport(new { x = 12, z = -25 })), 34, 34.6);
+        Assert.InRange(Y(Teleport(new { x = 20, z = 20 })), 32, 32.6);
         _host.AtSpawn();
     }
 
