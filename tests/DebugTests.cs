@@ -425,7 +425,8 @@ public class DebugTests
         const string source = "DebugTests.Recorder";
         var log = BepInEx.Logging.Logger.CreateLogSource(source);
         var mark = Recorder.LastLogSeq;
-        log.LogFatal("f"); log.LogError("e"); log.LogWarning("w"); log.LogMessage("m"); log.LogInfo("i"); log.LogDebug("d");
+        log.Log(BepInEx.Logging.LogLevel.Fatal, "f"); log.LogError("e"); log.LogWarning("w"); log.LogMessage("m"); log.LogInfo("i");
+        log.Log(BepInEx.Logging.LogLevel.Debug, "d");
         string Texts(string level, long since = -1, int limit = 10) =>
             string.Concat(Recorder.LogSince(since < 0 ? mark : since, level, source, limit).Select(e => e.text));
         Assert.Equal("fe", Texts("error"));

@@ -166,16 +166,10 @@ public class UiInputTests
         _host.AtSpawn();
         try
         {
-            // Typed into the chat: Return reaches the game as Enter, Alpha1 as Digit1, KeypadEnter as NumpadEnter.
-            var mark = (long)_host.Call("ui/messages")["last"];
+            // Enter gives the chat the keys, Escape takes them back.
             Assert.Equal("Return", (string)Press("enter")["pressed"]);
             Assert.Equal("chat", Menu());
             Assert.Equal("LeftControl+LeftControl+LeftShift+LeftAlt+Alpha1", (string)Press("1", "ctrl+control shift, alt")["pressed"]);
-            Press("KeypadEnter");
-            Assert.EndsWith(": 1", (string)_host.Call("ui/messages", new { since = mark })["messages"]!.Last!["text"]);
-            Assert.Null(Menu());
-
-            Press("enter");
             Assert.Equal("Escape", (string)Press("esc")["pressed"]);
             Assert.Null(Menu());
             Assert.Equal("F1", (string)Press("282")["pressed"]);
@@ -186,14 +180,16 @@ public class UiInputTests
     [Fact]
     public void ToInputSystem_RenamesWhatTheInputSystemNamesOtherwise()
     {
-        // No game control reads these keys, so the rule is read directly.
+        // The rule is read directly: most of these keys reach no game control.
         var rename = typeof(InputTools).GetMethod("ToInputSystem", BindingFlags.NonPublic | BindingFlags.Static)!;
         Key To(KeyCode code) => (Key)rename.Invoke(null, new object[] { code })!;
+        Assert.Equal(Key.Enter, To(KeyCode.Return));
+        Assert.Equal(Key.NumpadEnter, To(KeyCode.KeypadEnter));
+        Assert.Equal(Key.Digit1, To(KeyCode.Alpha1));
         Assert.Equal(Key.LeftCtrl, To(KeyCode.LeftControl));
         Assert.Equal(Key.RightCtrl, To(KeyCode.RightControl));
         Assert.Equal(Key.Backquote, To(KeyCode.BackQuote));
         Assert.Equal(Key.Numpad5, To(KeyCode.Keypad5));
-        Assert.Equal(Key.Digit0, To(KeyCode.Alpha0));
         Assert.Equal(Key.F8, To(KeyCode.F8));
         // Only keypad digits get the Numpad name; what has no match is dropped.
         Assert.Equal(Key.None, To(KeyCode.KeypadPlus));

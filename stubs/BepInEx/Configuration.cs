@@ -61,7 +61,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         T m_value;
-        public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(file, definition, typeof(T), defaultValue, description) { m_value = defaultValue; }
@@ -74,7 +73,6 @@ namespace BepInEx.Configuration
                 if (EqualityComparer<T>.Default.Equals(m_value, value)) return;
                 m_value = value;
                 ConfigFile.Save();
-                SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
         public override object BoxedValue { get => m_value; set => Value = (T)value; }
@@ -92,7 +90,6 @@ namespace BepInEx.Configuration
         public ICollection<ConfigDefinition> Keys { get { lock (m_gate) return m_entries.Keys.ToList(); } }
         public ConfigEntryBase this[ConfigDefinition key] { get { lock (m_gate) return m_entries[key]; } }
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);

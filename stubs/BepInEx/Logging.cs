@@ -7,7 +7,7 @@ using System.Collections.Generic;
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
 
     public interface ILogSource
     {
@@ -25,7 +25,6 @@ namespace BepInEx.Logging
         public LogLevel Level { get; }
         public ILogSource Source { get; }
         public LogEventArgs(object data, LogLevel level, ILogSource source) { Data = data; Level = level; Source = source; }
-        public override string ToString() => $"[{Level,-7}:{Source?.SourceName,10}] {Data}";
     }
 
     public class ManualLogSource : ILogSource
@@ -34,12 +33,10 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public void Log(LogLevel level, object data) => Logger.Dispatch(this, level, data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     // A collection that may be added to from any thread; a log call dispatches to a copy.

@@ -33,7 +33,6 @@ namespace BepInEx
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         public string Location { get; internal set; }
-        public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";
     }
 
     public static class Paths
@@ -44,9 +43,7 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
-        protected ManualLogSource Logger { get; }
 
         protected BaseUnityPlugin()
         {
@@ -60,17 +57,13 @@ namespace BepInEx
                     ?? throw new InvalidOperationException($"{GetType().FullName} has no [BepInPlugin] attribute.");
                 info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
             }
-            Info = info;
-            Logger = Logging.Logger.CreateLogSource(info.Metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.Metadata.GUID + ".cfg"), false, info.Metadata);
         }
     }
 
     public interface IInputSystem
     {
-        bool GetKey(KeyCode key);
         bool GetKeyDown(KeyCode key);
-        bool GetKeyUp(KeyCode key);
     }
 
     public static class UnityInput
@@ -186,12 +179,7 @@ namespace BepInEx.Bootstrap
             var unity = Logging.Logger.CreateLogSource("Unity Log");
             Application.logMessageReceived += (text, stack, type) =>
             {
-                LogLevel level = type switch
-                {
-                    LogType.Error or LogType.Assert or LogType.Exception => LogLevel.Error,
-                    LogType.Warning => LogLevel.Warning,
-                    _ => LogLevel.Info,
-                };
+                LogLevel level = type == LogType.Warning ? LogLevel.Warning : LogLevel.Error;
                 unity.Log(level, string.IsNullOrEmpty(stack) ? text : text + "\n" + stack);
             };
         }

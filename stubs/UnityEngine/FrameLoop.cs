@@ -1,10 +1,9 @@
 // Stand-in for the Unity engine: the player loop (FrameLoop.Run), Time, coroutines, Application,
-// Debug, Random and Screen, written for this project; not Unity's code.
+// Debug and Screen, written for this project; not Unity's code.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Reflection;
 using System.Threading;
 using UnityEngine.SceneManagement;
@@ -17,7 +16,6 @@ namespace UnityEngine
         const float TargetFrameRate = 60f;
         static readonly List<Behaviour> Behaviours = new List<Behaviour>();
         static readonly List<(Object obj, float due)> PendingDestroy = new List<(Object, float)>();
-        static volatile bool s_quit;
         static float s_fixedAccumulator;
         internal static bool InEndOfFrame;
 
@@ -25,16 +23,14 @@ namespace UnityEngine
         // Locked: a plug-in loader may add behaviours from the thread that started the loop.
         internal static void Register(Behaviour b) { lock (Behaviours) Behaviours.Add(b); }
         internal static void QueueDestroy(Object obj, float delay) { lock (PendingDestroy) PendingDestroy.Add((obj, Time.time + Math.Max(0f, delay))); }
-        internal static void Quit() => s_quit = true;
 
-        // Runs frames on the calling thread until stop is cancelled or Application.Quit is called,
-        // about 60 a second (it sleeps to the next 1/60 s).
+        // Runs frames on the calling thread until stop is cancelled, about 60 a second (it sleeps
+        // to the next 1/60 s).
         public static void Run(CancellationToken stop)
         {
-            s_quit = false;
             var clock = Stopwatch.StartNew();
             double frameLength = 1.0 / TargetFrameRate, last = 0, next = frameLength;
-            while (!stop.IsCancellationRequested && !s_quit)
+            while (!stop.IsCancellationRequested)
             {
                 double now = clock.Elapsed.TotalSeconds;
                 double dt = Time.frameCount == 0 ? frameLength : now - last;
@@ -65,8 +61,7 @@ namespace UnityEngine
                 if (!b.m_started && b.isActiveAndEnabled)
                 {
                     b.m_started = true;
-                    if (Lifecycle.Call(b, Lifecycle.Of(b.GetType()).Start) is IEnumerator routine && b is MonoBehaviour mb)
-                        mb.StartCoroutine(routine);
+                    Lifecycle.Call(b, Lifecycle.Of(b.GetType()).Start);
                 }
 
             // 4. Fixed steps due (50 a second of game time).
@@ -80,7 +75,7 @@ namespace UnityEngine
                 finally { Time.inFixedStep = false; }
             }
 
-            // 5. Update, then coroutines and Invokes that are due, then LateUpdate.
+            // 5. Update, then coroutines that are due, then LateUpdate.
             Each(m => m.Update);
             Coroutines.ResumeAfterUpdate();
             Each(m => m.LateUpdate);
@@ -119,7 +114,6 @@ namespace UnityEngine
     public static class Time
     {
         static float s_timeScale = 1f;
-        static readonly Stopwatch Clock = Stopwatch.StartNew();
         internal static bool inFixedStep;
         internal static float maximumDeltaTime = 1f / 3f;
         static float s_time, s_deltaTime;
@@ -127,11 +121,10 @@ namespace UnityEngine
         // Inside FixedUpdate, time and deltaTime are the fixed step's, as in Unity.
         public static float time { get => inFixedStep ? fixedTime : s_time; internal set => s_time = value; }
         public static float deltaTime { get => inFixedStep ? fixedDeltaTime : s_deltaTime; internal set => s_deltaTime = value; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedDeltaTime { get; } = 0.02f;
         public static float fixedTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
         public static int frameCount { get; internal set; }
         public static float timeScale
         {
@@ -146,77 +139,39 @@ namespace UnityEngine
 
     public class YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSecondsRealtime(float time) { seconds = time; }
-    }
 
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
-        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal IEnumerator routine;
         internal bool done;
-        internal enum Wait { NextFrame, GameTime, RealTime, EndOfFrame, Other }
-        internal Wait wait;
-        internal int frame;          // NextFrame: the frame it yielded in; EndOfFrame: the frame to resume in
-        internal float until;        // GameTime / RealTime
-        internal Coroutine other;
+        internal bool endOfFrame;    // waits for the end of a frame, else for the next frame
+        internal int frame;          // next frame: the frame it yielded in; end of frame: the frame to resume in
         internal Coroutine() { }
     }
 
     internal static class Coroutines
     {
         static readonly List<Coroutine> Running = new List<Coroutine>();
-        static readonly List<(MonoBehaviour owner, string method, float due)> Invokes = new List<(MonoBehaviour, string, float)>();
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
-            var c = new Coroutine { owner = owner };
-            c.stack.Push(routine);
+            var c = new Coroutine { owner = owner, routine = routine };
             Running.Add(c);
             Step(c);   // runs at once to its first yield, as in Unity
             return c;
         }
 
-        internal static void StopAll(MonoBehaviour owner)
-        {
-            foreach (var c in Running) if (c.owner == (object)owner) c.done = true;
-        }
-
-        // Moves the coroutine on until it yields something to wait for, or ends.
+        // Moves the coroutine on to its next yield (WaitForEndOfFrame: resumed at the end of a
+        // frame; null and anything else: in the next frame), or to its end.
         static void Step(Coroutine c)
         {
-            while (!c.done)
-            {
-                IEnumerator top = c.stack.Peek();
-                bool more;
-                try { more = top.MoveNext(); }
-                catch (Exception e) { Debug.LogException(e); c.done = true; return; }
-                if (!more)
-                {
-                    c.stack.Pop();
-                    if (c.stack.Count == 0) c.done = true;
-                    continue;   // the enclosing routine goes on at once
-                }
-                switch (top.Current)
-                {
-                    case IEnumerator nested: c.stack.Push(nested); continue;
-                    case WaitForSeconds w: c.wait = Coroutine.Wait.GameTime; c.until = Time.time + w.seconds; return;
-                    case WaitForSecondsRealtime w: c.wait = Coroutine.Wait.RealTime; c.until = Time.realtimeSinceStartup + w.seconds; return;
-                    case WaitForEndOfFrame _:
-                        c.wait = Coroutine.Wait.EndOfFrame;
-                        c.frame = FrameLoop.InEndOfFrame ? Time.frameCount + 1 : Time.frameCount;
-                        return;
-                    case Coroutine other when other != c: c.wait = Coroutine.Wait.Other; c.other = other; return;
-                    default: c.wait = Coroutine.Wait.NextFrame; c.frame = Time.frameCount; return;   // null and anything else
-                }
-            }
+            bool more;
+            try { more = c.routine.MoveNext(); }
+            catch (Exception e) { Debug.LogException(e); c.done = true; return; }
+            if (!more) { c.done = true; return; }
+            c.endOfFrame = c.routine.Current is WaitForEndOfFrame;
+            c.frame = c.endOfFrame && FrameLoop.InEndOfFrame ? Time.frameCount + 1 : Time.frameCount;
         }
 
         static bool OwnerGone(Coroutine c) => c.owner == null || !c.owner.gameObject.activeInHierarchy;
@@ -227,71 +182,30 @@ namespace UnityEngine
             {
                 if (c.done) continue;
                 if (OwnerGone(c)) { c.done = true; continue; }
-                bool due = c.wait switch
-                {
-                    Coroutine.Wait.NextFrame => Time.frameCount > c.frame,
-                    Coroutine.Wait.GameTime => Time.time >= c.until,
-                    Coroutine.Wait.RealTime => Time.realtimeSinceStartup >= c.until,
-                    Coroutine.Wait.Other => c.other.done,
-                    _ => false,
-                };
-                if (due) Step(c);
+                if (!c.endOfFrame && Time.frameCount > c.frame) Step(c);
             }
             Running.RemoveAll(c => c.done);
-            RunInvokes();
         }
 
         internal static void ResumeEndOfFrame()
         {
             foreach (var c in Running.ToArray())
             {
-                if (c.done || c.wait != Coroutine.Wait.EndOfFrame || c.frame > Time.frameCount) continue;
+                if (c.done || !c.endOfFrame || c.frame > Time.frameCount) continue;
                 if (OwnerGone(c)) { c.done = true; continue; }
                 Step(c);
             }
             Running.RemoveAll(c => c.done);
         }
-
-        internal static void AddInvoke(MonoBehaviour owner, string method, float delay) =>
-            Invokes.Add((owner, method, Time.time + Math.Max(0f, delay)));
-        internal static void CancelInvoke(MonoBehaviour owner) => Invokes.RemoveAll(i => i.owner == (object)owner);
-
-        static void RunInvokes()
-        {
-            if (Invokes.Count == 0) return;
-            var due = Invokes.FindAll(i => i.due <= Time.time);
-            Invokes.RemoveAll(i => i.due <= Time.time);
-            foreach (var (owner, method, _) in due)
-            {
-                if (owner == null) continue;
-                MethodInfo mi = null;
-                for (Type t = owner.GetType(); t != null && mi == null; t = t.BaseType)
-                    mi = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (mi == null) Debug.LogError($"Trying to Invoke method: {owner.GetType().Name}.{method} couldn't be called.");
-                else Lifecycle.Call(owner, mi);
-            }
-        }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Exception }
 
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
         public static bool isFocused => true;
-        public static bool isPlaying => true;
-        public static string version => System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "1.0.0";
-        public static string persistentDataPath
-        {
-            get
-            {
-                string path = Path.Combine(Directory.GetCurrentDirectory(), "PersistentData");
-                Directory.CreateDirectory(path);
-                return path;
-            }
-        }
-        public static void Quit() => FrameLoop.Quit();
 
         // Returns whether someone handled the message.
         internal static bool Raise(string condition, string stackTrace, LogType type)
@@ -305,7 +219,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Write(message?.ToString() ?? "Null", "", LogType.Log);
         public static void LogWarning(object message) => Write(message?.ToString() ?? "Null", "", LogType.Warning);
         public static void LogError(object message) => Write(message?.ToString() ?? "Null", "", LogType.Error);
         public static void LogException(Exception exception) =>
@@ -317,38 +230,6 @@ namespace UnityEngine
         {
             if (Application.Raise(text, stack, type)) return;
             Console.Error.WriteLine(stack.Length > 0 ? $"[{type}] {text}\n{stack}" : $"[{type}] {text}");
-        }
-    }
-
-    public static class Random
-    {
-        static System.Random s_rng = new System.Random();
-        public static void InitState(int seed) => s_rng = new System.Random(seed);
-        public static float value => (float)s_rng.NextDouble();
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-        public static int Range(int minInclusive, int maxExclusive) =>
-            maxExclusive > minInclusive ? s_rng.Next(minInclusive, maxExclusive) : minInclusive;
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f) return v;
-                }
-            }
-        }
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f) return v;
-                }
-            }
         }
     }
 

@@ -37,31 +37,20 @@ namespace UnityEngine
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 
     internal sealed class NativeLife { public bool disposed; }
 
+    // Memory the caller frees with Dispose (here it only keeps track of that).
     public struct NativeArray<T> : IDisposable where T : struct
     {
-        internal T[] m_array;
         internal NativeLife m_life;
-        public NativeArray(int length, Allocator allocator)
+        internal NativeArray(NativeLife life) { m_life = life; }
+        public void Dispose()
         {
-            if (allocator <= Allocator.None) throw new ArgumentException("Allocator must be Temp, TempJob or Persistent.");
-            m_array = new T[length];
-            m_life = new NativeLife();
+            if (m_life == null || m_life.disposed) throw new ObjectDisposedException("NativeArray", "The NativeArray has been deallocated.");
+            m_life.disposed = true;
         }
-        internal NativeArray(T[] array, NativeLife life) { m_array = array; m_life = life; }
-        public bool IsCreated => m_array != null && !m_life.disposed;
-        public int Length => m_array?.Length ?? 0;
-        public T this[int index]
-        {
-            get { Check(); return m_array[index]; }
-            set { Check(); m_array[index] = value; }
-        }
-        public T[] ToArray() { Check(); return (T[])m_array.Clone(); }
-        void Check() { if (!IsCreated) throw new ObjectDisposedException("NativeArray", "The NativeArray has been deallocated."); }
-        public void Dispose() { Check(); m_life.disposed = true; }
     }
 }
 
@@ -117,7 +106,6 @@ namespace UnityEngine.InputSystem
                 BitConverter.TryWriteBytes(new Span<byte>(m_current, off + 4, 4), y + BitConverter.ToSingle(state, off + 4));
             }
         }
-        public override string ToString() => name;
     }
 
     public class Keyboard : InputDevice
@@ -126,7 +114,7 @@ namespace UnityEngine.InputSystem
         readonly KeyControl[] m_keys;
         public AnyKeyControl anyKey { get; }
 
-        internal Keyboard() : base("Keyboard", KeyboardState.Size)
+        internal Keyboard() : base("Keyboard", 16)   // one bit per Key
         {
             var keys = (Key[])Enum.GetValues(typeof(Key));
             m_keys = new KeyControl[keys.Max(k => (int)k) + 1];
@@ -143,26 +131,11 @@ namespace UnityEngine.InputSystem
         public KeyControl enterKey => this[Key.Enter];
         public KeyControl spaceKey => this[Key.Space];
         public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-        public KeyControl leftAltKey => this[Key.LeftAlt];
         public KeyControl wKey => this[Key.W];
         public KeyControl aKey => this[Key.A];
         public KeyControl sKey => this[Key.S];
         public KeyControl dKey => this[Key.D];
-        public KeyControl eKey => this[Key.E];
         public KeyControl mKey => this[Key.M];
-        public KeyControl f1Key => this[Key.F1];
-        public KeyControl f2Key => this[Key.F2];
-        public KeyControl f3Key => this[Key.F3];
-        public KeyControl f4Key => this[Key.F4];
-        public KeyControl f5Key => this[Key.F5];
-        public KeyControl f6Key => this[Key.F6];
-        public KeyControl f7Key => this[Key.F7];
-        public KeyControl f8Key => this[Key.F8];
-        public KeyControl f9Key => this[Key.F9];
-        public KeyControl f10Key => this[Key.F10];
-        public KeyControl f11Key => this[Key.F11];
-        public KeyControl f12Key => this[Key.F12];
     }
 
     public class Mouse : InputDevice
@@ -174,8 +147,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl leftButton { get; }
         public ButtonControl rightButton { get; }
         public ButtonControl middleButton { get; }
-        public ButtonControl forwardButton { get; }
-        public ButtonControl backButton { get; }
 
         internal Mouse() : base("Mouse", MouseState.Size)
         {
@@ -187,8 +158,6 @@ namespace UnityEngine.InputSystem
             leftButton = Add(new ButtonControl("leftButton", 24, (int)MouseButton.Left));
             rightButton = Add(new ButtonControl("rightButton", 24, (int)MouseButton.Right));
             middleButton = Add(new ButtonControl("middleButton", 24, (int)MouseButton.Middle));
-            forwardButton = Add(new ButtonControl("forwardButton", 24, (int)MouseButton.Forward));
-            backButton = Add(new ButtonControl("backButton", 24, (int)MouseButton.Back));
         }
     }
 
@@ -199,19 +168,17 @@ namespace UnityEngine.InputSystem
         public StickControl leftStick { get; }
         public StickControl rightStick { get; }
 
-        internal Gamepad() : base("Gamepad", 18)
+        internal Gamepad() : base("Gamepad", 16)
         {
             leftStick = Add(new StickControl("leftStick", 0));
             rightStick = Add(new StickControl("rightStick", 8));
-            string[] buttons = { "buttonSouth", "buttonEast", "buttonWest", "buttonNorth", "leftShoulder", "rightShoulder", "start", "select" };
-            for (int i = 0; i < buttons.Length; i++) Add(new ButtonControl(buttons[i], 16 + i / 8, i % 8));
         }
     }
 
     public class InputSettings
     {
         public enum ScrollDeltaBehavior { UniformAcrossAllPlatforms, KeepPlatformSpecificInputRange }
-        public ScrollDeltaBehavior scrollDeltaBehavior { get; set; } = ScrollDeltaBehavior.KeepPlatformSpecificInputRange;
+        public ScrollDeltaBehavior scrollDeltaBehavior { get; } = ScrollDeltaBehavior.KeepPlatformSpecificInputRange;
     }
 
     public static class InputSystem
@@ -222,9 +189,9 @@ namespace UnityEngine.InputSystem
         static readonly object Gate = new object();
         static List<(InputDevice device, byte[] state)> s_queue = new List<(InputDevice, byte[])>();
 
-        public static InputSettings settings { get; set; } = new InputSettings();
+        public static InputSettings settings { get; } = new InputSettings();
 
-        public static void QueueStateEvent<TState>(InputDevice device, TState state, double time = -1)
+        public static void QueueStateEvent<TState>(InputDevice device, TState state)
             where TState : struct, IInputStateTypeInfo
         {
             if (device == null) throw new ArgumentNullException(nameof(device));
@@ -264,7 +231,6 @@ namespace UnityEngine.InputSystem.Controls
         public string path => $"/{device?.name}/{name}";
         internal readonly int offset, bit;   // bit < 0: the value is a float (or two) at offset
         internal InputControl(string name, int offset, int bit) { this.name = name; this.offset = offset; this.bit = bit; }
-        public override string ToString() => path;
     }
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
@@ -309,11 +275,7 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl
     {
-        public Key keyCode { get; }
-        internal KeyControl(Key key) : base(char.ToLowerInvariant(key.ToString()[0]) + key.ToString().Substring(1), (int)key / 8, (int)key % 8)
-        {
-            keyCode = key;
-        }
+        internal KeyControl(Key key) : base(char.ToLowerInvariant(key.ToString()[0]) + key.ToString().Substring(1), (int)key / 8, (int)key % 8) { }
     }
 
     // Pressed while any key is.
@@ -351,7 +313,7 @@ namespace UnityEngine.InputSystem.LowLevel
         void Write(byte[] state);
     }
 
-    public enum MouseButton { Left, Right, Middle, Forward, Back }
+    public enum MouseButton { Left, Right, Middle }
 
     public struct MouseState : IInputStateTypeInfo, IDeviceState
     {
@@ -379,32 +341,6 @@ namespace UnityEngine.InputSystem.LowLevel
         }
     }
 
-    // The pressed keys, one bit per Key.
-    public struct KeyboardState : IInputStateTypeInfo, IDeviceState
-    {
-        internal const int Size = 16;
-        ulong m_low, m_high;
-
-        public KeyboardState(params Key[] pressedKeys)
-        {
-            m_low = m_high = 0;
-            foreach (var k in pressedKeys) Set(k, true);
-        }
-        public void Set(Key key, bool state)
-        {
-            int i = (int)key;
-            if (i < 64) m_low = state ? m_low | (1UL << i) : m_low & ~(1UL << i);
-            else m_high = state ? m_high | (1UL << (i - 64)) : m_high & ~(1UL << (i - 64));
-        }
-
-        bool IDeviceState.Fits(InputDevice device) => device is Keyboard;
-        void IDeviceState.Write(byte[] s)
-        {
-            BitConverter.TryWriteBytes(new Span<byte>(s, 0, 8), m_low);
-            BitConverter.TryWriteBytes(new Span<byte>(s, 8, 8), m_high);
-        }
-    }
-
     internal sealed class EventData
     {
         public InputDevice device;
@@ -426,12 +362,11 @@ namespace UnityEngine.InputSystem.LowLevel
         public static NativeArray<byte> From(InputDevice device, out InputEventPtr eventPtr, Allocator allocator = Allocator.Temp)
         {
             if (device == null) throw new ArgumentNullException(nameof(device));
-            if (allocator <= Allocator.None) throw new ArgumentException("Allocator must be Temp, TempJob or Persistent.");
             var state = (byte[])device.m_current.Clone();
             foreach (int off in device.m_accumulate) Array.Clear(state, off, 8);
             var data = new EventData { device = device, state = state, life = new NativeLife() };
             eventPtr = new InputEventPtr { m_data = data };
-            return new NativeArray<byte>(state, data.life);
+            return new NativeArray<byte>(data.life);
         }
     }
 }

@@ -10,8 +10,8 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
+    public enum FindObjectsSortMode { None }
+    public enum FindObjectsInactive { Exclude }
 
     public class Object
     {
@@ -49,9 +49,8 @@ namespace UnityEngine
         }
 
         // ---- creation --------------------------------------------------------------------
-        // A plain member-wise copy with a fresh id, for objects that are not GameObjects or
-        // components (textures); subclasses deepen it where they own buffers.
-        internal virtual Object CloneObject()
+        // A plain member-wise copy with a fresh id (for a component; see Cloner).
+        internal Object CloneObject()
         {
             var copy = (Object)MemberwiseClone();
             copy.m_destroyed = false;
@@ -59,20 +58,10 @@ namespace UnityEngine
             return copy;
         }
 
-        public static Object Instantiate(Object original) => Make(original, null, null, null);
-        public static T Instantiate<T>(T original) where T : Object => (T)Make(original, null, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            (T)Make(original, null, position, rotation);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Make(original, parent, null, null);
-        static Object Make(Object original, Transform parent, Vector3? position, Quaternion? rotation)
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
-            return original switch
-            {
-                GameObject go => Cloner.Clone(go, parent, position, rotation),
-                Component c => Cloner.CloneComponentOwner(c, parent, position, rotation),
-                _ => original.CloneObject(),
-            };
+            return Cloner.Clone(original, position, rotation);
         }
 
         // ---- destruction -----------------------------------------------------------------
@@ -112,13 +101,7 @@ namespace UnityEngine
                 foreach (var c in go.m_components)
                     if (c is T t && !c.m_destroyed) found.Add(t);
             }
-            if (sortMode == FindObjectsSortMode.InstanceID) found.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
             return found.ToArray();
-        }
-        public static T FindFirstObjectByType<T>() where T : Object
-        {
-            var all = FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
-            return all.Length > 0 ? all[0] : null;
         }
     }
 
@@ -136,7 +119,6 @@ namespace UnityEngine
         public int layer;
         string m_tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -162,7 +144,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy
         {
@@ -218,13 +199,7 @@ namespace UnityEngine
             foreach (var c in m_components) if (c is T t) return t;
             return default;
         }
-        public Component GetComponent(Type type)
-        {
-            foreach (var c in m_components) if (type.IsInstanceOfType(c)) return c;
-            return null;
-        }
         public T[] GetComponents<T>() => m_components.OfType<T>().ToArray();
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             foreach (var go in Walk(includeInactive))
@@ -234,7 +209,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) =>
             Walk(includeInactive).SelectMany(go => go.m_components.OfType<T>()).ToArray();
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform p = m_transform; p != null; p = p.m_parent)
@@ -244,7 +218,6 @@ namespace UnityEngine
             }
             return default;
         }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -277,18 +250,12 @@ namespace UnityEngine
         public Transform transform => m_gameObject?.m_transform;
         internal override string GetName() => m_gameObject != null ? m_gameObject.name : base.GetName();
         internal override void SetName(string value) { if (m_gameObject != null) m_gameObject.name = value; else base.SetName(value); }
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
         public bool CompareTag(string tag) => m_gameObject.CompareTag(tag);
         internal virtual void OnAttached() { }
         internal virtual void OnDetached() { }
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
         public T[] GetComponentsInParent<T>() => m_gameObject.GetComponentsInParent<T>(false);
@@ -297,19 +264,9 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        bool m_enabled = true;
-        internal bool m_awoken, m_enabledState, m_started;
-        public bool enabled
-        {
-            get => m_enabled;
-            set
-            {
-                if (m_enabled == value) return;
-                m_enabled = value;
-                if (m_gameObject != null && !m_destroyed) Lifecycle.Sync(this);
-            }
-        }
-        public bool isActiveAndEnabled => m_enabled && !m_destroyed && m_gameObject != null && m_gameObject.activeInHierarchy;
+        internal bool m_awoken, m_started;
+        public bool enabled { get; } = true;
+        public bool isActiveAndEnabled => enabled && !m_destroyed && m_gameObject != null && m_gameObject.activeInHierarchy;
         internal override void OnAttached() => FrameLoop.Register(this);
     }
 
@@ -325,10 +282,6 @@ namespace UnityEngine
             }
             return Coroutines.Start(this, routine);
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null && routine.owner == this) routine.done = true; }
-        public void StopAllCoroutines() => Coroutines.StopAll(this);
-        public void Invoke(string methodName, float time) => Coroutines.AddInvoke(this, methodName, time);
-        public void CancelInvoke() => Coroutines.CancelInvoke(this);
     }
 
     // Calls the life-cycle messages (found by reflection, any access, on the type or a base)
@@ -337,7 +290,7 @@ namespace UnityEngine
     {
         internal sealed class Messages
         {
-            public MethodInfo Awake, Start, Update, FixedUpdate, LateUpdate, OnDestroy, OnEnable, OnDisable;
+            public MethodInfo Awake, Start, Update, FixedUpdate, LateUpdate, OnDestroy;
         }
         static readonly Dictionary<Type, Messages> Cache = new Dictionary<Type, Messages>();
 
@@ -350,7 +303,7 @@ namespace UnityEngine
                 {
                     Awake = Find(type, "Awake"), Start = Find(type, "Start"), Update = Find(type, "Update"),
                     FixedUpdate = Find(type, "FixedUpdate"), LateUpdate = Find(type, "LateUpdate"),
-                    OnDestroy = Find(type, "OnDestroy"), OnEnable = Find(type, "OnEnable"), OnDisable = Find(type, "OnDisable"),
+                    OnDestroy = Find(type, "OnDestroy"),
                 };
                 Cache[type] = m;
                 return m;
@@ -368,72 +321,40 @@ namespace UnityEngine
         }
 
         // Calls one message; an exception is logged and the caller goes on.
-        internal static object Call(Behaviour b, MethodInfo m)
+        internal static void Call(Behaviour b, MethodInfo m)
         {
-            if (m == null) return null;
-            try { return m.Invoke(b, null); }
+            if (m == null) return;
+            try { m.Invoke(b, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
             catch (Exception e) { Debug.LogException(e); }
-            return null;
         }
 
-        // Awake once, then OnEnable, for a behaviour that is now active in the hierarchy.
+        // Awake, once, for a behaviour that is now active in the hierarchy.
         internal static void Activate(Behaviour b)
         {
-            if (b.m_destroyed) return;
-            var m = Of(b.GetType());
-            if (!b.m_awoken)
-            {
-                b.m_awoken = true;
-                Call(b, m.Awake);
-                if (b.m_destroyed) return;
-            }
-            Sync(b);
+            if (b.m_destroyed || b.m_awoken) return;
+            b.m_awoken = true;
+            Call(b, Of(b.GetType()).Awake);
         }
 
-        // Brings OnEnable/OnDisable in line with isActiveAndEnabled.
-        internal static void Sync(Behaviour b)
-        {
-            if (!b.m_awoken && !b.m_destroyed && b.m_gameObject != null && b.m_gameObject.activeInHierarchy) { Activate(b); return; }
-            bool want = b.isActiveAndEnabled;
-            if (want == b.m_enabledState) return;
-            b.m_enabledState = want;
-            var m = Of(b.GetType());
-            Call(b, want ? m.OnEnable : m.OnDisable);
-        }
-
-        // After an active flag or parent changed: every behaviour below gets its messages.
+        // After an active flag or parent changed: every behaviour below that is now active wakes.
         internal static void Refresh(Transform top)
         {
             foreach (var go in top.m_gameObject.Walk(true).ToList())
                 foreach (var c in go.m_components.ToArray())
-                    if (c is Behaviour b && !b.m_destroyed) Sync(b);
+                    if (c is Behaviour b && go.activeInHierarchy) Activate(b);
         }
 
         internal static void DestroyNow(Object obj)
         {
             if (obj == null) return;
-            switch (obj)
-            {
-                case GameObject go: DestroyGameObject(go); break;
-                case Transform t:
-                    Debug.LogError($"Destroying the Transform of '{t.name}' is not permitted; destroy its GameObject instead.");
-                    break;
-                case Component c: DestroyComponent(c); break;
-                default: Kill(obj); break;
-            }
+            if (obj is GameObject go) DestroyGameObject(go);
+            else Kill(obj);   // a texture
         }
 
         static void DestroyGameObject(GameObject root)
         {
             var all = root.Walk(true).ToList();
-            foreach (var go in all)
-                foreach (var c in go.m_components.ToArray())
-                    if (c is Behaviour b && b.m_enabledState && !b.m_destroyed)
-                    {
-                        b.m_enabledState = false;
-                        Call(b, Of(b.GetType()).OnDisable);
-                    }
             foreach (var go in all)
                 foreach (var c in go.m_components.ToArray())
                     if (c is Behaviour b && b.m_awoken && !b.m_destroyed)
@@ -450,19 +371,6 @@ namespace UnityEngine
             }
         }
 
-        static void DestroyComponent(Component c)
-        {
-            if (c is Behaviour b)
-            {
-                if (b.m_enabledState) { b.m_enabledState = false; Call(b, Of(b.GetType()).OnDisable); }
-                if (b.m_awoken && !b.m_destroyed) Call(b, Of(b.GetType()).OnDestroy);
-            }
-            if (c.m_destroyed) return;
-            c.m_gameObject?.m_components.Remove(c);
-            c.OnDetached();
-            Kill(c);
-        }
-
         static void Kill(Object o)
         {
             o.m_destroyed = true;
@@ -473,28 +381,15 @@ namespace UnityEngine
     // Instantiate: copies a hierarchy, then re-points references into it.
     internal static class Cloner
     {
-        internal static Object CloneComponentOwner(Component c, Transform parent, Vector3? pos, Quaternion? rot)
+        internal static GameObject Clone(GameObject original, Vector3 pos, Quaternion rot)
         {
             var map = new Dictionary<Object, Object>();
-            Clone(c.gameObject, parent, pos, rot, map);
-            return map[c];
-        }
-
-        internal static GameObject Clone(GameObject original, Transform parent, Vector3? pos, Quaternion? rot,
-            Dictionary<Object, Object> map = null)
-        {
-            map ??= new Dictionary<Object, Object>();
             GameObject copy = CopyTree(original, map);
             copy.name = original.name + "(Clone)";
             var ct = copy.m_transform;
-            if (parent != null)
-            {
-                ct.m_parent = parent;
-                parent.m_children.Add(ct);
-            }
-            else SceneManager.AddRoot(copy, SceneManager.ActiveData);
-            if (pos.HasValue) ct.position = pos.Value;
-            if (rot.HasValue) ct.rotation = rot.Value;
+            SceneManager.AddRoot(copy, SceneManager.ActiveData);
+            ct.position = pos;
+            ct.rotation = rot;
 
             foreach (var pair in map)
                 if (pair.Value is Component comp && !(comp is Transform)) Remap(comp, map);
@@ -522,7 +417,7 @@ namespace UnityEngine
                 if (c is Transform || c.m_destroyed) continue;
                 var cc = (Component)c.CloneObject();
                 cc.m_gameObject = go;
-                if (cc is Behaviour b) { b.m_awoken = false; b.m_enabledState = false; b.m_started = false; }
+                if (cc is Behaviour b) { b.m_awoken = false; b.m_started = false; }
                 go.m_components.Add(cc);
                 map[c] = cc;
             }

@@ -20,12 +20,7 @@ namespace UnityEngine
             Names[11] = "static_solid"; Names[12] = "Default_small"; Names[13] = "item"; Names[14] = "vehicle";
             Names[15] = "character_trigger"; Names[16] = "piece_nonsolid";
         }
-        int m_mask;
-        public int value { get => m_mask; set => m_mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_mask;
-        public static implicit operator LayerMask(int mask) => new LayerMask { m_mask = mask };
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -41,11 +36,8 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point;
-        public Vector3 normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public class Collider : Component
@@ -54,8 +46,6 @@ namespace UnityEngine
         public bool enabled = true;
         public bool isTrigger;
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        public virtual Vector3 ClosestPoint(Vector3 position) => transform.position;
         internal override void OnAttached() => All.Add(this);
         internal override void OnDetached() => All.Remove(this);
     }
@@ -75,26 +65,14 @@ namespace UnityEngine
             half = new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z));
         }
 
-        public override Bounds bounds
+        // Of the box's world bounds only the centre is kept.
+        public Bounds bounds
         {
             get
             {
-                World(out var c, out var rot, out var h);
-                Vector3 ax = rot * Vector3.right, ay = rot * Vector3.up, az = rot * Vector3.forward;
-                var ext = new Vector3(
-                    Mathf.Abs(ax.x) * h.x + Mathf.Abs(ay.x) * h.y + Mathf.Abs(az.x) * h.z,
-                    Mathf.Abs(ax.y) * h.x + Mathf.Abs(ay.y) * h.y + Mathf.Abs(az.y) * h.z,
-                    Mathf.Abs(ax.z) * h.x + Mathf.Abs(ay.z) * h.y + Mathf.Abs(az.z) * h.z);
-                return new Bounds(c, ext * 2f);
+                World(out var c, out _, out _);
+                return new Bounds { center = c };
             }
-        }
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            World(out var c, out var rot, out var h);
-            Vector3 l = Quaternion.Inverse(rot) * (position - c);
-            l = new Vector3(Mathf.Clamp(l.x, -h.x, h.x), Mathf.Clamp(l.y, -h.y, h.y), Mathf.Clamp(l.z, -h.z, h.z));
-            return c + rot * l;
         }
 
         // Slab test in the box's own frame. A ray that starts inside the box does not hit it.
@@ -105,7 +83,7 @@ namespace UnityEngine
             Quaternion inv = Quaternion.Inverse(rot);
             Vector3 o = inv * (origin - c), d = inv * dir;
             float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
-            int axis = -1; float sign = 0f;
+            int axis = -1;
             for (int i = 0; i < 3; i++)
             {
                 if (Mathf.Abs(d[i]) < 1E-9f)
@@ -115,13 +93,12 @@ namespace UnityEngine
                 }
                 float t1 = (-h[i] - o[i]) / d[i], t2 = (h[i] - o[i]) / d[i];
                 float near = Math.Min(t1, t2), far = Math.Max(t1, t2);
-                if (near > tmin) { tmin = near; axis = i; sign = d[i] > 0 ? -1f : 1f; }
+                if (near > tmin) { tmin = near; axis = i; }
                 if (far < tmax) tmax = far;
                 if (tmin > tmax) return false;
             }
             if (axis < 0 || tmin < 0f || tmin > maxDistance) return false;
-            var n = Vector3.zero; n[axis] = sign;
-            hit = new RaycastHit { point = origin + dir * tmin, normal = rot * n, distance = tmin, collider = this };
+            hit = new RaycastHit { point = origin + dir * tmin, distance = tmin, collider = this };
             return true;
         }
 
@@ -147,20 +124,8 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         Vector3 m_velocity;
-        public Vector3 angularVelocity;
-        public bool isKinematic;
-        public bool useGravity = true;
-        public float mass = 1f;
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 linearVelocity { get => m_velocity; set => m_velocity = value; }
-        public Vector3 velocity { get => m_velocity; set => m_velocity = value; }
-        public void MovePosition(Vector3 position) => transform.position = position;
-        // A continuous force over one fixed step: dv = F / m * dt.
-        public void AddForce(Vector3 force)
-        {
-            if (!isKinematic && mass > 0f) m_velocity += force / mass * Time.fixedDeltaTime;
-        }
     }
 
     public static class Physics
@@ -185,46 +150,18 @@ namespace UnityEngine
                 if (box.Raycast(origin, dir, maxDistance, out var hit)) hits.Add(hit);
             return hits.ToArray();
         }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) =>
-            RaycastAll(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity) =>
-            RaycastAll(origin, direction, maxDistance, ~(1 << 2), QueryTriggerInteraction.UseGlobal);   // all but "Ignore Raycast"
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
-            QueryTriggerInteraction queryTriggerInteraction)
-        {
-            var hits = RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = default;
-            if (hits.Length == 0) return false;
-            hitInfo = hits.OrderBy(h => h.distance).First();
-            return true;
-        }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
-            Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Candidates(layerMask, queryTriggerInteraction)
-                .Where(b => (b.ClosestPoint(position) - position).sqrMagnitude <= radius * radius)
-                .ToArray<Collider>();
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) =>
-            OverlapSphere(position, radius, layerMask, QueryTriggerInteraction.UseGlobal);
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask)
         {
             var h = new Vector3(Mathf.Abs(halfExtents.x), Mathf.Abs(halfExtents.y), Mathf.Abs(halfExtents.z));
             return Candidates(layerMask, QueryTriggerInteraction.UseGlobal).Where(b => b.Overlaps(center, orientation, h)).ToArray<Collider>();
         }
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask) =>
-            OverlapSphere(position, radius, layerMask).Length > 0;
     }
 
     public class Camera : Behaviour
     {
         static readonly List<Camera> All = new List<Camera>();
         public float fieldOfView = 60f;
-        public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
         public float aspect => (float)Screen.width / Screen.height;
 
         internal override void OnAttached() { base.OnAttached(); All.Add(this); }
@@ -253,11 +190,6 @@ namespace UnityEngine
             if (Mathf.Abs(halfH) < 1E-12f) return new Vector3(0.5f, 0.5f, l.z);
             float halfW = halfH * aspect;
             return new Vector3(0.5f + 0.5f * l.x / halfW, 0.5f + 0.5f * l.y / halfH, l.z);
-        }
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 v = WorldToViewportPoint(position);
-            return new Vector3(v.x * Screen.width, v.y * Screen.height, v.z);
         }
     }
 }

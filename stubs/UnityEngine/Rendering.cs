@@ -8,7 +8,7 @@ using StbImageWriteSharp;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGB24 = 3 }
 
     public class Texture : Object
     {
@@ -24,13 +24,6 @@ namespace UnityEngine
             m_width = w; m_height = h;
             m_pixels = new Color32[w * h];
             if (fill.r != 0 || fill.g != 0 || fill.b != 0 || fill.a != 0) Array.Fill(m_pixels, fill);
-        }
-
-        internal override Object CloneObject()
-        {
-            var copy = (Texture)base.CloneObject();
-            copy.m_pixels = (Color32[])m_pixels.Clone();
-            return copy;
         }
 
         // Bilinear sample at (u, v) in 0..1, the centre of pixel (0,0) at (0.5/w, 0.5/h).
@@ -51,27 +44,8 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         public TextureFormat format { get; }
-        int m_applied;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
             : base(width, height, new Color32(0, 0, 0, 255)) { format = textureFormat; }
-
-        public Color GetPixel(int x, int y) =>
-            m_pixels[Mathf.Clamp(y, 0, m_height - 1) * m_width + Mathf.Clamp(x, 0, m_width - 1)];
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= m_width || y >= m_height) return;
-            Color32 c = color;
-            if (format == TextureFormat.RGB24) c.a = 255;
-            m_pixels[y * m_width + x] = c;
-        }
-        public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
-        public void SetPixels32(Color32[] colors)
-        {
-            if (colors == null || colors.Length != m_pixels.Length)
-                throw new ArgumentException($"SetPixels32 needs {m_pixels.Length} colors, got {colors?.Length ?? 0}.");
-            Array.Copy(colors, m_pixels, colors.Length);
-        }
 
         // Copies a rectangle of the active render target (or, with none, the blank screen) into
         // this texture at (destX, destY); both bottom-left based. Parts outside either are skipped.
@@ -96,7 +70,7 @@ namespace UnityEngine
         }
 
         // Uploads to the GPU in Unity; here the pixels are already where they are read from.
-        public void Apply() => m_applied++;
+        public void Apply() { }
     }
 
     public class RenderTexture : Texture

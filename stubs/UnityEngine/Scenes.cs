@@ -6,14 +6,13 @@ using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     internal sealed class SceneData
     {
         public int handle;
         public string name;
         public bool loaded = true;
-        public int buildIndex;
         public readonly List<GameObject> roots = new List<GameObject>();
     }
 
@@ -22,11 +21,8 @@ namespace UnityEngine.SceneManagement
         readonly int m_handle;
         internal Scene(int handle) { m_handle = handle; }
         internal SceneData Data => SceneManager.Get(m_handle);
-        public int handle => m_handle;
         public string name => Data?.name;
         public bool isLoaded => Data?.loaded ?? false;
-        public int buildIndex => Data?.buildIndex ?? -1;
-        public int rootCount => Data?.roots.Count ?? 0;
         public bool IsValid() => isLoaded;
         public GameObject[] GetRootGameObjects() => Data?.roots.Where(g => g != null).ToArray() ?? Array.Empty<GameObject>();
         public static bool operator ==(Scene a, Scene b) => a.m_handle == b.m_handle;
@@ -34,14 +30,12 @@ namespace UnityEngine.SceneManagement
         public bool Equals(Scene o) => m_handle == o.m_handle;
         public override bool Equals(object o) => o is Scene s && Equals(s);
         public override int GetHashCode() => m_handle;
-        public override string ToString() => name ?? "(invalid scene)";
     }
 
     public static class SceneManager
     {
         static readonly Dictionary<int, SceneData> All = new Dictionary<int, SceneData>();
         static readonly List<SceneData> Loaded = new List<SceneData>();
-        static readonly List<string> BuildOrder = new List<string>();
         static int s_nextHandle;
         static string s_pendingLoad;
         internal static SceneData ActiveData;
@@ -56,13 +50,11 @@ namespace UnityEngine.SceneManagement
             ActiveData = Create("start");
             Loaded.Add(ActiveData);
             DontDestroyData = Create("DontDestroyOnLoad");
-            DontDestroyData.buildIndex = -1;
         }
 
         static SceneData Create(string name)
         {
-            if (name != "DontDestroyOnLoad" && !BuildOrder.Contains(name)) BuildOrder.Add(name);
-            var d = new SceneData { handle = ++s_nextHandle, name = name, buildIndex = BuildOrder.IndexOf(name) };
+            var d = new SceneData { handle = ++s_nextHandle, name = name };
             All[d.handle] = d;
             return d;
         }
@@ -139,27 +131,17 @@ namespace UnityEngine.SceneManagement
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
     public abstract class UnityEventBase
     {
         protected readonly List<Delegate> m_listeners = new List<Delegate>();
-        public void RemoveAllListeners() => m_listeners.Clear();
         protected Delegate[] Snapshot() => m_listeners.ToArray();
     }
 
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => m_listeners.Add(call);
-        public void RemoveListener(UnityAction call) => m_listeners.Remove(call);
         public void Invoke() { foreach (UnityAction a in Snapshot()) a(); }
-    }
-
-    public class UnityEvent<T0> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0> call) => m_listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_listeners.Remove(call);
-        public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in Snapshot()) a(arg0); }
     }
 }

@@ -17,9 +17,7 @@ namespace UnityEngine
         internal Transform() { }
 
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
-        public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value.Normalized(); }
-        public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
+        public Vector3 localScale => m_localScale;
 
         public Vector3 position
         {
@@ -31,13 +29,12 @@ namespace UnityEngine
             get => m_parent == null ? m_localRotation : m_parent.rotation * m_localRotation;
             set => m_localRotation = (m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value).Normalized();
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         // Component-wise product of the scales up the chain (exact without skew from rotated parents).
         public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -51,21 +48,8 @@ namespace UnityEngine
             return new Vector3(Div(v.x, m_localScale.x), Div(v.y, m_localScale.y), Div(v.z, m_localScale.z));
         }
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-        public void LookAt(Vector3 worldPosition)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d);
-        }
-
-        public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public void SetParent(Transform p) => SetParent(p, true);
+        public Transform parent => m_parent;
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == m_parent) return;
@@ -100,8 +84,6 @@ namespace UnityEngine
         }
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
-        public int GetSiblingIndex() =>
-            m_parent != null ? m_parent.m_children.IndexOf(this) : m_gameObject.m_scene?.roots.IndexOf(m_gameObject) ?? 0;
 
         // A child by name, or a path of names ("Panel/Buttons/Play") below this one.
         public Transform Find(string n)

@@ -10,7 +10,6 @@ namespace UnityEngine
     {
         public float alpha = 1f;
         public bool interactable = true;
-        public bool blocksRaycasts = true;
     }
 }
 
@@ -38,24 +37,12 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable
     {
-        public class ToggleEvent : UnityEvent<bool> { }
-        public ToggleEvent onValueChanged = new ToggleEvent();
-        bool m_isOn;
-        public bool isOn
-        {
-            get => m_isOn;
-            set
-            {
-                if (m_isOn == value) return;
-                m_isOn = value;
-                onValueChanged.Invoke(value);
-            }
-        }
+        public bool isOn { get; set; }
     }
 
     public class Text : MonoBehaviour
     {
-        public virtual string text { get; set; } = "";
+        public string text { get; } = "";
     }
 }
 

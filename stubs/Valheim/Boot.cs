@@ -117,7 +117,6 @@ internal static class WorldBuilder
         go.layer = LayerMask.NameToLayer("terrain");
         go.transform.position = new Vector3((fromX + toX) / 2f, top - depth / 2f, 0f);
         go.AddComponent<BoxCollider>().size = new Vector3(toX - fromX, depth, halfZ * 2f);
-        go.AddComponent<Heightmap>();
     }
 
     private static void Window<T>(GameObject gui, string name) where T : Component

@@ -1,6 +1,6 @@
 // Stand-in for the game Valheim, written for this project (not the game's code): characters
-// (the player and creatures), their movement over the ground, health, death and the creatures'
-// simple AI.
+// (the player and creatures), their movement over the ground, health, death, and who is whose
+// enemy.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -9,7 +9,7 @@ using UnityEngine.InputSystem;
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Boss }
 
     private static readonly List<Character> s_characters = new List<Character>();
     internal static readonly int GroundMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
@@ -24,7 +24,6 @@ public class Character : MonoBehaviour
     internal float m_health = 10f;
     internal float m_walkSpeed = 4f;
     internal float m_runSpeed = 7f;
-    internal float m_attackDamage;
 
     protected int m_level = 1;
     protected bool m_tamed;
@@ -34,12 +33,9 @@ public class Character : MonoBehaviour
     protected Vector3 m_lookDir = Vector3.forward;
     protected Quaternion m_lookYaw = Quaternion.identity;
     protected bool m_blocking;
-    protected float m_maxAirAltitude;
-    protected bool m_onGround;
+    protected float m_maxAirAltitude;   // the plug-in resets it when it sets a teleported player down
     protected Rigidbody m_body;
     protected BoxCollider m_collider;
-
-    internal static List<Character> All => s_characters;
 
     protected virtual void Awake()
     {
@@ -48,7 +44,6 @@ public class Character : MonoBehaviour
         m_health = GetMaxHealth();
         m_lookYaw = Quaternion.Euler(0f, transform.rotation.eulerAngles.y, 0f);
         m_lookDir = transform.forward;
-        m_maxAirAltitude = transform.position.y;
         s_characters.Add(this);
     }
 
@@ -82,39 +77,24 @@ public class Character : MonoBehaviour
         }
     }
 
-    internal virtual void Damage(float amount, Character attacker)
-    {
-        if (m_dead || amount <= 0f) return;
-        SetHealth(m_health - amount);
-    }
-
     protected virtual void OnDeath()
     {
-        if (m_boss && ZoneSystem.instance != null)
-        {
-            string key = "defeated_" + Utils.GetPrefabName(gameObject).ToLowerInvariant();
-            if (!ZoneSystem.instance.m_globalKeys.Contains(key)) ZoneSystem.instance.m_globalKeys.Add(key);
-        }
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
     }
 
-    internal bool IsDead() => m_dead;
     internal Faction GetFaction() => m_faction;
     public virtual bool IsPlayer() => false;
     public bool IsBoss() => m_boss;
     public bool IsTamed() => m_tamed;
     public void SetTamed(bool tamed) => m_tamed = tamed;
-    public int GetLevel() => m_level;
 
-    // A higher level means more health (and harder hits); the character starts the level healthy.
+    // A higher level means more health; the character starts the level healthy.
     public void SetLevel(int level)
     {
         m_level = Mathf.Max(1, level);
         m_health = GetMaxHealth();
     }
-
-    internal float GetAttackDamage() => m_attackDamage * (1f + 0.5f * (m_level - 1));
 
     public Heightmap.Biome GetCurrentBiome() =>
         WorldData.Current != null ? WorldData.Current.BiomeAt(transform.position) : Heightmap.Biome.None;
@@ -162,17 +142,11 @@ public class Character : MonoBehaviour
         {
             velocity.y -= Gravity * dt;
             pos.y = Mathf.Max(floor, pos.y + velocity.y * dt);
-            m_onGround = false;
-            m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, pos.y);
         }
         if (pos.y <= floor + 0.01f)
         {
-            float fall = m_maxAirAltitude - floor;
-            if (!m_onGround && !swimming && fall > 4f) Damage(Mathf.Clamp01((fall - 4f) / 16f) * 100f, null);
             pos.y = floor;
             velocity.y = 0f;
-            m_onGround = true;
-            m_maxAirAltitude = floor;
         }
         if (m_body != null) m_body.linearVelocity = velocity;
         transform.position = pos;
@@ -221,17 +195,6 @@ public class Humanoid : Character
         foreach (var other in m_inventory.GetAllItems().Where(i => i.m_equipped && i.m_shared.m_itemType == item.m_shared.m_itemType))
             other.m_equipped = false;
         item.m_equipped = true;
-    }
-
-    // A raised block takes the equipped shield's (or weapon's) block power off each hit.
-    internal override void Damage(float amount, Character attacker)
-    {
-        if (m_blocking)
-        {
-            var shield = m_inventory.GetAllItems().FirstOrDefault(i => i.m_equipped && i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield);
-            amount = Mathf.Max(0f, amount - (shield != null ? shield.m_shared.m_blockPower : 5f));
-        }
-        base.Damage(amount, attacker);
     }
 }
 
@@ -333,18 +296,12 @@ public class Player : Humanoid
         transform.position = m_teleportTargetPos;
         transform.rotation = Quaternion.Euler(0f, m_teleportTargetRot.eulerAngles.y, 0f);
         m_lookYaw = Quaternion.Euler(0f, m_teleportTargetRot.eulerAngles.y, 0f);
-        m_maxAirAltitude = m_teleportTargetPos.y;
         if (m_body != null) m_body.linearVelocity = Vector3.zero;
     }
 
     protected override bool CanMove() => !m_dead && !m_teleporting && m_shipControl == null;
 
-    protected override float MoveSpeed()
-    {
-        bool encumbered = m_inventory.GetTotalWeight() > m_maxCarryWeight;
-        if (encumbered) return m_walkSpeed * 0.5f;
-        return m_run && m_stamina > 0f ? m_runSpeed : m_walkSpeed;
-    }
+    protected override float MoveSpeed() => m_run && m_stamina > 0f ? m_runSpeed : m_walkSpeed;
 
     protected override void FixedUpdate()
     {
@@ -425,12 +382,6 @@ public class Player : Humanoid
         m_blocking = block;
     }
 
-    internal override void Damage(float amount, Character attacker)
-    {
-        if (m_godMode) return;
-        base.Damage(amount, attacker);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void OnDeath()
     {
@@ -446,17 +397,9 @@ public class Player : Humanoid
     }
 }
 
-// Creature behaviour: hostile creatures walk up to the nearest enemy they see and hit it.
+// Who is whose enemy.
 public class BaseAI : MonoBehaviour
 {
-    private const float ViewRange = 20f;
-    private const float AttackRange = 1.8f;
-    private const float AttackInterval = 2f;
-    private Character m_character;
-    private float m_attackTimer = AttackInterval / 2f;
-
-    private void Awake() => m_character = GetComponent<Character>();
-
     // Players and tamed creatures are on one side, hostile creatures on the other; animals
     // and creatures among themselves are nobody's enemies.
     public static bool IsEnemy(Character a, Character b)
@@ -467,47 +410,5 @@ public class BaseAI : MonoBehaviour
         if (aPlayers == bPlayers) return false;
         Character wild = aPlayers ? b : a;
         return wild.GetFaction() != Character.Faction.AnimalsVeg;
-    }
-
-    private void FixedUpdate()
-    {
-        if (m_character == null || m_character.IsDead()) return;
-        var target = FindTarget();
-        if (target == null)
-        {
-            m_character.SetMoveDir(Vector3.zero);
-            return;
-        }
-        var to = target.transform.position - transform.position;
-        to.y = 0f;
-        float distance = to.magnitude;
-        if (distance > AttackRange)
-        {
-            m_character.SetMoveDir(to / distance);
-            return;
-        }
-        m_character.SetMoveDir(Vector3.zero);
-        m_character.SetLookDir(to, 0f);
-        m_character.FaceLookDirection();
-        if ((m_attackTimer -= Time.fixedDeltaTime) <= 0f)
-        {
-            m_attackTimer = AttackInterval;
-            target.Damage(m_character.GetAttackDamage(), m_character);
-        }
-    }
-
-    private Character FindTarget()
-    {
-        if (m_character.m_attackDamage <= 0f) return null;
-        Character best = null;
-        float bestDistance = ViewRange;
-        foreach (var c in Character.All)
-        {
-            if (c == null || c.IsDead() || !IsEnemy(m_character, c)) continue;
-            if (c is Player p && (p.InGhostMode() || p.IsTeleporting())) continue;
-            float d = Vector3.Distance(c.transform.position, transform.position);
-            if (d < bestDistance) { best = c; bestDistance = d; }
-        }
-        return best;
     }
 }

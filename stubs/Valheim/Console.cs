@@ -87,13 +87,6 @@ public class Terminal : MonoBehaviour
             player.SetHealth(player.GetMaxHealth());
             t.AddString($"Healed to {player.GetHealth():0}");
         });
-        Add("god", "Switches god mode (no damage)", true, (t, a) =>
-        {
-            var player = Player.m_localPlayer;
-            if (player == null) { t.AddString("No player."); return; }
-            player.SetGodMode(!player.InGodMode());
-            t.AddString("God mode: " + player.InGodMode());
-        });
         Add("tod", "tod <0..1> pins the time of day, tod -1 lets it run", true, (t, a) =>
         {
             var env = EnvMan.instance;
@@ -182,22 +175,13 @@ public class Console : Terminal
     }
 }
 
-// The chat: Enter gives it the keys, Enter again says the typed line.
+// The chat: Enter gives it the keys, Escape takes them back (nothing typed is read here).
 public class Chat : MonoBehaviour
 {
     public static Chat instance;
-    private GameObject m_inputRoot;
-    private TextMeshProUGUI m_input;
-    private string m_typed = "";
     private bool m_focused;
-    private int m_focusFrame;
 
-    private void Awake()
-    {
-        instance = this;
-        m_inputRoot = Ui.Panel(transform, "ChatInput", false);
-        m_input = Ui.Text(m_inputRoot.transform, "Input", "");
-    }
+    private void Awake() => instance = this;
 
     private void OnDestroy()
     {
@@ -205,26 +189,5 @@ public class Chat : MonoBehaviour
     }
 
     public bool HasFocus() => m_focused;
-
-    internal void SetFocus(bool focus)
-    {
-        m_focused = focus;
-        m_focusFrame = Time.frameCount;
-        m_typed = "";
-        m_input.text = "";
-        m_inputRoot.SetActive(focus);
-    }
-
-    private void Update()
-    {
-        if (!m_focused || Time.frameCount == m_focusFrame) return;
-        bool enter = Typing.Read(ref m_typed, 100);
-        m_input.text = m_typed;
-        if (!enter) return;
-        string said = m_typed.Trim();
-        SetFocus(false);
-        var player = Player.m_localPlayer;
-        if (said.Length > 0 && player != null)
-            MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft, player.GetPlayerName() + ": " + said);
-    }
+    internal void SetFocus(bool focus) => m_focused = focus;
 }

@@ -12,7 +12,6 @@ internal sealed class WorldData
 {
     public static WorldData Current;
 
-    public string worldName = "Dev";
     public string playerName = "Player";
     public float[] spawn = { 0, 32, 0 };
     public float landHeight = 32, waterLevel = 30, seaStartX = 500, seaFloor = 20, worldSize = 10000;
@@ -33,7 +32,7 @@ internal sealed class WorldData
     public List<PlacedDef> placed = new List<PlacedDef>();
     public Dictionary<string, string> localization = new Dictionary<string, string>();
 
-    public sealed class PlayerDef { public float health = 100, stamina = 100, carryWeight = 300, walk = 4, run = 7; public List<string> startItems = new List<string>(); }
+    public sealed class PlayerDef { public float health = 100, stamina = 100, walk = 4, run = 7; public List<string> startItems = new List<string>(); }
     public sealed class ItemDef
     {
         public string name, token, type = "Material";
@@ -44,7 +43,7 @@ internal sealed class WorldData
         public Dictionary<string, float> dmg;
     }
     public sealed class RecipeDef { public string item, station; public int level = 1, amount = 1; public List<string> resources = new List<string>(); }
-    public sealed class CreatureDef { public string name, token, faction; public float health = 10, speed = 2, damage; public bool boss; public float[] size; }
+    public sealed class CreatureDef { public string name, token, faction; public float health = 10; public bool boss; public float[] size; }
     public sealed class ShipDef { public string name; public float[] @float; }
     public sealed class PieceDef { public string name, token, kind = ""; public float[] size; public List<string> resources = new List<string>(); }
     public sealed class ObjectDef { public string name, kind, layer = "Default"; public float[] size; }
@@ -175,15 +174,14 @@ internal static class Prefabs
         }
         if (def.dmg != null)
             foreach (var kv in def.dmg) shared.m_damages.Set(kv.Key, kv.Value);
-        drop.m_itemData = new ItemDrop.ItemData { m_shared = shared, m_stack = 1, m_quality = 1, m_durability = def.durability, m_dropPrefab = go };
+        drop.m_itemData = new ItemDrop.ItemData { m_shared = shared, m_stack = 1, m_quality = 1, m_dropPrefab = go };
         return go;
     }
 
     private static void AsCharacter(GameObject go, Vector3 size)
     {
         Box(go, size);
-        var body = go.AddComponent<Rigidbody>();
-        body.isKinematic = true;
+        go.AddComponent<Rigidbody>();
         go.AddComponent<ZNetView>();
     }
 
@@ -196,7 +194,6 @@ internal static class Prefabs
         p.m_faction = Character.Faction.Players;
         p.m_health = p.m_baseHealth = data.player.health;
         p.m_maxStamina = data.player.stamina;
-        p.m_maxCarryWeight = data.player.carryWeight;
         p.m_walkSpeed = data.player.walk;
         p.m_runSpeed = data.player.run;
         return go;
@@ -210,10 +207,7 @@ internal static class Prefabs
         c.m_name = "$" + def.token;
         c.m_faction = (Character.Faction)Enum.Parse(typeof(Character.Faction), def.faction);
         c.m_health = c.m_baseHealth = def.health;
-        c.m_walkSpeed = c.m_runSpeed = def.speed;
-        c.m_attackDamage = def.damage;
         c.m_boss = def.boss;
-        go.AddComponent<BaseAI>();
         return go;
     }
 
@@ -250,7 +244,7 @@ internal static class Prefabs
     {
         var go = New(def.name, "vehicle");
         var size = Size(def.@float, new Vector3(3, 1, 8));
-        go.AddComponent<Rigidbody>().isKinematic = true;
+        go.AddComponent<Rigidbody>();
         go.AddComponent<ZNetView>();
         var deck = Box(go, new Vector3(size.x, 0.2f, size.z));
         deck.center = new Vector3(0, 0.4f, 0);

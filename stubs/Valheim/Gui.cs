@@ -1,5 +1,5 @@
 // Stand-in for the game Valheim, written for this project (not the game's code): the game's
-// windows (menu, inventory and crafting, map, text box, popup, messages, trader, text viewer)
+// windows (menu, inventory, map, text box, popup, messages, hotbar, chat, trader, text viewer)
 // and the words shown in them.
 using System;
 using System.Collections.Generic;
@@ -223,7 +223,7 @@ public class Minimap : MonoBehaviour
     }
 }
 
-// The inventory window, with an open chest's contents or the current crafting station's recipes.
+// The inventory window, with an open chest's contents.
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
@@ -232,7 +232,6 @@ public class InventoryGui : MonoBehaviour
     private GameObject m_root;
     private TextMeshProUGUI m_playerItems;
     private TextMeshProUGUI m_containerItems;
-    private Transform m_actions;
 
     private void Awake()
     {
@@ -240,8 +239,6 @@ public class InventoryGui : MonoBehaviour
         m_root = Ui.Panel(transform, "root", false);
         m_playerItems = Ui.Text(m_root.transform, "PlayerItems", "");
         m_containerItems = Ui.Text(m_root.transform, "ContainerItems", "");
-        m_actions = new GameObject("Actions", typeof(RectTransform)).transform;
-        m_actions.SetParent(m_root.transform, false);
     }
 
     private void OnDestroy()
@@ -255,7 +252,6 @@ public class InventoryGui : MonoBehaviour
     {
         m_currentContainer = container;
         m_root.SetActive(true);
-        BuildActions();
         Refresh();
     }
 
@@ -289,60 +285,6 @@ public class InventoryGui : MonoBehaviour
         var player = Player.m_localPlayer;
         m_playerItems.text = player != null ? List(player.GetInventory()) : "";
         m_containerItems.text = m_currentContainer != null ? List(m_currentContainer.GetInventory()) : "";
-    }
-
-    // The recipes at hand: those of the current station, or those made by hand.
-    private IEnumerable<Recipe> Recipes()
-    {
-        var player = Player.m_localPlayer;
-        var station = player != null ? player.GetCurrentCraftingStation() : null;
-        if (ObjectDB.instance == null) return Enumerable.Empty<Recipe>();
-        return ObjectDB.instance.m_recipes.Where(r => station == null
-            ? r.m_craftingStation == null
-            : r.m_craftingStation != null && r.m_craftingStation.m_name == station.m_name && r.m_minStationLevel <= station.GetLevel(true));
-    }
-
-    private void BuildActions()
-    {
-        for (int i = m_actions.childCount - 1; i >= 0; i--) DestroyImmediate(m_actions.GetChild(i).gameObject);
-        if (m_currentContainer != null) Ui.Button(m_actions, "TakeAll", "$inventory_takeall", TakeAll);
-        foreach (var recipe in Recipes())
-        {
-            var r = recipe;
-            Ui.Button(m_actions, "Craft " + r.m_item.name, r.m_item.m_itemData.m_shared.m_name, () => Craft(r));
-        }
-        Ui.Button(m_actions, "Close", "$inventory_close", Hide);
-    }
-
-    private void TakeAll()
-    {
-        var player = Player.m_localPlayer;
-        if (player == null || m_currentContainer == null) return;
-        var from = m_currentContainer.GetInventory();
-        foreach (var item in from.GetAllItems().ToList())
-            if (player.GetInventory().Add(item, item.m_stack, item.m_quality) != null) from.RemoveItem(item);
-        Refresh();
-    }
-
-    // Uses up the recipe's resources from the player's inventory and adds what it makes.
-    private void Craft(Recipe recipe)
-    {
-        var player = Player.m_localPlayer;
-        if (player == null) return;
-        var inventory = player.GetInventory();
-        if (recipe.m_resources.Any(r => inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount))
-        {
-            MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, "$msg_missingrequirement");
-            return;
-        }
-        if (inventory.AddItem(recipe.m_item.name, recipe.m_amount) == null)
-        {
-            MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, "$msg_inventoryfull");
-            return;
-        }
-        foreach (var r in recipe.m_resources) inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
-        MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft, "$msg_crafted " + recipe.m_item.m_itemData.m_shared.m_name);
-        Refresh();
     }
 }
 

@@ -79,7 +79,7 @@ public class CraftingStation : MonoBehaviour, Interactable, Hoverable
 
     public int GetLevel(bool checkExtensions = true) => m_level;
 
-    // Within reach, makes this the player's station and opens the inventory with its recipes.
+    // Within reach, makes this the player's station and opens the inventory.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || !(user is Player player)) return false;

@@ -43,8 +43,8 @@ public static class HitData
     }
 }
 
-// An item lying in the world; its m_itemData is what goes into an inventory when picked up.
-public class ItemDrop : MonoBehaviour, Interactable, Hoverable
+// An item's prefab; an inventory holds copies of its m_itemData.
+public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
@@ -52,9 +52,7 @@ public class ItemDrop : MonoBehaviour, Interactable, Hoverable
     {
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs,
-            Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, AttachAtgeir, Fish,
-            TwoHandedWeaponLeft, AmmoNonEquipable,
+            Material, Consumable, OneHandedWeapon, Shield, Helmet, Chest, Ammo, Legs, Trophy, Torch, Shoulder, Tool,
         }
 
         public class SharedData
@@ -77,36 +75,11 @@ public class ItemDrop : MonoBehaviour, Interactable, Hoverable
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
         public int m_quality = 1;
-        internal float m_durability;
         public bool m_equipped;
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
 
         internal ItemData Clone() => (ItemData)MemberwiseClone();
-        internal float Weight => m_shared.m_weight * m_stack;
-    }
-
-    private void Awake()
-    {
-        // The template's data is shared by every copy; each item in the world gets its own.
-        m_itemData = m_itemData.Clone();
-    }
-
-    public string GetHoverName() => m_itemData.m_stack > 1 ? $"{m_itemData.m_shared.m_name} x{m_itemData.m_stack}" : m_itemData.m_shared.m_name;
-
-    // Picking it up moves the whole stack into the user's inventory, if it fits.
-    public bool Interact(Humanoid user, bool hold, bool alt)
-    {
-        if (user == null || m_itemData.m_dropPrefab == null) return false;
-        var into = user.GetInventory().AddItem(m_itemData.m_dropPrefab.name, m_itemData.m_stack);
-        if (into == null)
-        {
-            if (user == Player.m_localPlayer) MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, "$msg_inventoryfull");
-            return false;
-        }
-        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
-        else Destroy(gameObject);
-        return true;
     }
 }
 
@@ -125,14 +98,10 @@ public class Inventory
         m_height = height;
     }
 
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
 
     public int CountItems(string sharedName) => m_inventory.Where(i => i.m_shared.m_name == sharedName).Sum(i => i.m_stack);
-
-    internal float GetTotalWeight() => m_inventory.Sum(i => i.Weight);
 
     // All or nothing: fills the existing stacks of the item first, then free slots row by row.
     // Returns the first stack that received some of it, or null when it does not fit or the
@@ -172,7 +141,6 @@ public class Inventory
             item.m_stack = Math.Min(left, max);
             item.m_quality = quality;
             item.m_equipped = false;
-            item.m_durability = shared.m_maxDurability;
             item.m_gridPos = slot;
             m_inventory.Add(item);
             left -= item.m_stack;
@@ -194,8 +162,6 @@ public class Inventory
             if (item.m_stack <= 0) m_inventory.Remove(item);
         }
     }
-
-    internal void RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
 
     private IEnumerable<Vector2i> FreeSlots()
     {

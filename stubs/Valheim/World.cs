@@ -3,9 +3,7 @@
 // locations), the game session (spawning, pause, time scale, keys) and the camera.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
@@ -77,31 +75,9 @@ public class ZNet : MonoBehaviour
     public double GetTimeSeconds() => m_netTime;
     public void SetNetTime(double time) => m_netTime = time;
 
-    // Writes the world's time and the local character to the save folder, then tells the player.
+    // Tells the player the world was saved (nothing is written to disk here).
     public void SaveWorldAndPlayerProfiles()
     {
-        var data = WorldData.Current;
-        var player = Player.m_localPlayer;
-        var save = new
-        {
-            world = data.worldName,
-            time = m_netTime,
-            player = player == null ? null : new
-            {
-                name = player.GetPlayerName(),
-                position = new[] { player.transform.position.x, player.transform.position.y, player.transform.position.z },
-                health = player.GetHealth(),
-                items = player.GetInventory().GetAllItems().Select(i => new
-                {
-                    prefab = i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name,
-                    stack = i.m_stack, quality = i.m_quality, equipped = i.m_equipped, x = i.m_gridPos.x, y = i.m_gridPos.y,
-                }).ToList(),
-            },
-            globalKeys = ZoneSystem.instance != null ? ZoneSystem.instance.m_globalKeys : new List<string>(),
-        };
-        string folder = Path.Combine(Application.persistentDataPath, "worlds_local");
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, data.worldName + ".json"), JsonConvert.SerializeObject(save, Formatting.Indented));
         MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft, "$msg_worldsaved");
     }
 }
