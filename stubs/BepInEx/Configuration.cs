@@ -113,17 +113,15 @@ namespace BepInEx.Configuration
             }
         }
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-            Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-
-        public ConfigEntry<T> Bind<T>(ConfigDefinition definition, T defaultValue, ConfigDescription description)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             if (!TomlText.Supports(typeof(T))) throw new ArgumentException($"Type {typeof(T)} is not supported by the config system.");
+            var definition = new ConfigDefinition(section, key);
             lock (m_gate)
             {
                 if (m_entries.TryGetValue(definition, out var existing))
                     return existing as ConfigEntry<T> ?? throw new InvalidOperationException($"{definition} is already bound with type {existing.SettingType.Name}.");
-                var entry = new ConfigEntry<T>(this, definition, defaultValue, description ?? new ConfigDescription(""));
+                var entry = new ConfigEntry<T>(this, definition, defaultValue, new ConfigDescription(description));
                 m_entries[definition] = entry;
                 if (m_orphans.TryGetValue(definition, out string text))
                 {

@@ -47,16 +47,10 @@ namespace BepInEx
 
         protected BaseUnityPlugin()
         {
-            // Loaded through the chainloader: it has made the PluginInfo already. Otherwise the
-            // class's own [BepInPlugin] describes it.
-            PluginInfo info = Bootstrap.Chainloader.BeingLoaded;
+            // Loaded through the chainloader, which has made the PluginInfo already.
+            PluginInfo info = Bootstrap.Chainloader.BeingLoaded
+                ?? throw new InvalidOperationException($"{GetType().FullName} is loaded only through the Chainloader.");
             Bootstrap.Chainloader.BeingLoaded = null;   // taken by this plug-in only
-            if (info == null)
-            {
-                var meta = GetType().GetCustomAttribute<BepInPlugin>()
-                    ?? throw new InvalidOperationException($"{GetType().FullName} has no [BepInPlugin] attribute.");
-                info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
-            }
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.Metadata.GUID + ".cfg"), false, info.Metadata);
         }
     }

@@ -15,14 +15,14 @@ namespace UnityEngine
     {
         const float TargetFrameRate = 60f;
         static readonly List<Behaviour> Behaviours = new List<Behaviour>();
-        static readonly List<(Object obj, float due)> PendingDestroy = new List<(Object, float)>();
+        static readonly List<Object> PendingDestroy = new List<Object>();
         static float s_fixedAccumulator;
         internal static bool InEndOfFrame;
 
 
         // Locked: a plug-in loader may add behaviours from the thread that started the loop.
         internal static void Register(Behaviour b) { lock (Behaviours) Behaviours.Add(b); }
-        internal static void QueueDestroy(Object obj, float delay) { lock (PendingDestroy) PendingDestroy.Add((obj, Time.time + Math.Max(0f, delay))); }
+        internal static void QueueDestroy(Object obj) { lock (PendingDestroy) PendingDestroy.Add(obj); }
 
         // Runs frames on the calling thread until stop is cancelled, about 60 a second (it sleeps
         // to the next 1/60 s).
@@ -103,10 +103,8 @@ namespace UnityEngine
 
         static void RunPendingDestroys()
         {
-            var due = new List<Object>();
-            lock (PendingDestroy)
-                for (int i = 0; i < PendingDestroy.Count; i++)
-                    if (PendingDestroy[i].due <= Time.time) { due.Add(PendingDestroy[i].obj); PendingDestroy.RemoveAt(i--); }
+            Object[] due;
+            lock (PendingDestroy) { due = PendingDestroy.ToArray(); PendingDestroy.Clear(); }
             foreach (var o in due) Lifecycle.DestroyNow(o);
         }
     }

@@ -65,24 +65,22 @@ namespace UnityEngine
         }
 
         // ---- destruction -----------------------------------------------------------------
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-        public static void Destroy(Object obj, float t)
+        public static void Destroy(Object obj)
         {
             if (obj == null) return;
-            FrameLoop.QueueDestroy(obj, t);
+            FrameLoop.QueueDestroy(obj);
         }
         public static void DestroyImmediate(Object obj)
         {
             if (obj == null) return;
             Lifecycle.DestroyNow(obj);
         }
-        public static void DontDestroyOnLoad(Object target)
+        public static void DontDestroyOnLoad(GameObject go)
         {
-            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
             if (go == null) return;
             if (go.transform.parent != null)
             {
-                Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects.");
+                Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects.");
                 return;
             }
             SceneManager.MoveRoot(go, SceneManager.DontDestroyData);

@@ -38,7 +38,6 @@ internal sealed class WorldData
         public string name, token, type = "Material";
         public int stack = 1, quality = 1;
         public float weight = 1, armor, block, durability;
-        public bool teleportable = true;
         public float[] food;
         public Dictionary<string, float> dmg;
     }
@@ -165,7 +164,6 @@ internal static class Prefabs
             m_blockPower = def.block,
             m_useDurability = def.durability > 0,
             m_maxDurability = def.durability,
-            m_teleportable = def.teleportable,
         };
         if (def.food != null && def.food.Length >= 5)
         {

@@ -15,18 +15,13 @@ public interface Hoverable
     string GetHoverName();
 }
 
-// Opens and closes: its state (0 closed, 1 open) is kept in its ZDO; an open door lets one pass.
+// Opens and closes: its state (0 closed, 1 open) is kept in its ZDO.
 public class Door : MonoBehaviour, Interactable, Hoverable
 {
     internal string m_name = "$piece_door";
     private ZNetView m_nview;
-    private BoxCollider m_collider;
 
-    private void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        m_collider = GetComponent<BoxCollider>();
-    }
+    private void Awake() => m_nview = GetComponent<ZNetView>();
 
     public string GetHoverName() => m_name;
 
@@ -36,12 +31,6 @@ public class Door : MonoBehaviour, Interactable, Hoverable
         var zdo = m_nview.GetZDO();
         zdo.Set(ZDOVars.s_state, zdo.GetInt(ZDOVars.s_state, 0) == 0 ? 1 : 0);
         return true;
-    }
-
-    private void Update()
-    {
-        if (m_collider != null && m_nview != null && m_nview.IsValid())
-            m_collider.enabled = m_nview.GetZDO().GetInt(ZDOVars.s_state, 0) == 0;
     }
 }
 
@@ -117,7 +106,7 @@ public class TeleportWorld : MonoBehaviour, Interactable, Hoverable
         m_tag.Length == 0 ? null : s_portals.FirstOrDefault(p => p != null && p != this && p.m_tag == m_tag);
 
     // Out in front of the other portal of the same name; a far one is a distant teleport.
-    // Unconnected portals, and a player carrying what can't go through, stay put.
+    // An unconnected portal leaves the player where it is.
     public void Teleport(Player player)
     {
         if (player == null) return;
@@ -125,11 +114,6 @@ public class TeleportWorld : MonoBehaviour, Interactable, Hoverable
         if (target == null)
         {
             MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, "$msg_portal_noconnection");
-            return;
-        }
-        if (player.GetInventory().GetAllItems().Any(i => !i.m_shared.m_teleportable))
-        {
-            MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, "$msg_noteleport");
             return;
         }
         Vector3 exit = target.transform.position + target.transform.forward * 2f;

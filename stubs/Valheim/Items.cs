@@ -52,7 +52,7 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            Material, Consumable, OneHandedWeapon, Shield, Helmet, Chest, Ammo, Legs, Trophy, Torch, Shoulder, Tool,
+            Material, Consumable, OneHandedWeapon, Shield, Helmet, Chest, Legs, Torch, Shoulder, Tool,
         }
 
         public class SharedData

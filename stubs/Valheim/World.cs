@@ -1,6 +1,6 @@
 // Stand-in for the game Valheim, written for this project (not the game's code): the world's
-// managers: network time and saving, networked objects and their values, zones (ground, water,
-// locations), the game session (spawning, pause, time scale, keys) and the camera.
+// managers: network time and the save message, networked objects and their values, zones
+// (ground, water, locations), the game session (spawning, pause, time scale, keys) and the camera.
 using System;
 using System.Collections.Generic;
 using System.Linq;
