@@ -31,14 +31,6 @@ public class WorldTests
 
     private void Remove(params int[] ids) => _host.Call("world/remove_objects", new { instanceIds = ids });
 
-    // Hostile creatures walk up and attack: the player takes no damage while they are about.
-    private void WithGod(Action body)
-    {
-        _host.Call("player/set_protection", new { god = "true" });
-        try { body(); }
-        finally { _host.Call("player/set_protection", new { god = "false" }); }
-    }
-
     [Fact]
     public void FindItems_FiltersSortsAndNamesTheChoices()
     {
@@ -218,27 +210,24 @@ public class WorldTests
     public void SpawnCreature_PutsStarredCreaturesOnTheGroundInFront_RemoveObjectsTakesThem()
     {
         _host.AtSpawn(-60, 60);
-        WithGod(() =>
+        var answer = _host.Call("world/spawn_creature", new { name = "Greyling", amount = 3, level = 2 });
+        var ids = answer["spawned"]!.Select(s => (int)s["instanceId"]).ToArray();
+        try
         {
-            var answer = _host.Call("world/spawn_creature", new { name = "Greyling", amount = 3, level = 2 });
-            var ids = answer["spawned"]!.Select(s => (int)s["instanceId"]).ToArray();
-            try
+            Assert.Equal(3, ids.Length);
+            foreach (var s in answer["spawned"]!)
             {
-                Assert.Equal(3, ids.Length);
-                foreach (var s in answer["spawned"]!)
-                {
-                    Assert.Equal(32.2, (double)s["position"]!["y"], 1);
-                    Assert.InRange((double)s["position"]!["z"], 63, 67);
-                }
-                Assert.Equal(2, Level(ids[0]));
+                Assert.Equal(32.2, (double)s["position"]!["y"], 1);
+                Assert.InRange((double)s["position"]!["z"], 63, 67);
             }
-            finally
-            {
-                var removed = _host.Call("world/remove_objects", new { instanceIds = ids.Append(1).ToArray() });
-                Assert.Equal(3, (int)removed["removed"]);
-                Assert.Equal(1, (int)removed["notFound"]);
-            }
-        });
+            Assert.Equal(2, Level(ids[0]));
+        }
+        finally
+        {
+            var removed = _host.Call("world/remove_objects", new { instanceIds = ids.Append(1).ToArray() });
+            Assert.Equal(3, (int)removed["removed"]);
+            Assert.Equal(1, (int)removed["notFound"]);
+        }
         Assert.Contains("not a creature", (string)_host.Call("world/spawn_creature", new { name = "Wood" })["error"]);
         Assert.Contains("No prefab", (string)_host.Call("world/spawn_creature", new { name = "Nope" })["error"]);
         Assert.False(Ok(_host.Call("world/remove_objects", new { })));
@@ -266,60 +255,54 @@ public class WorldTests
     public void ClearHostiles_LeavesAnimalsTameOnesAndBosses_UnlessAsked()
     {
         _host.AtSpawn(-200, 200);
-        WithGod(() =>
+        var boar = Spawn(new { name = "Boar" });
+        var wild = Spawn(new { name = "Greyling", amount = 2 });
+        var tame = Spawn(new { name = "Greyling", tamed = true, distance = 3 });
+        var boss = Spawn(new { name = "Eikthyr", distance = 25 });
+        try
         {
-            var boar = Spawn(new { name = "Boar" });
-            var wild = Spawn(new { name = "Greyling", amount = 2 });
-            var tame = Spawn(new { name = "Greyling", tamed = true, distance = 3 });
-            var boss = Spawn(new { name = "Eikthyr", distance = 25 }); // out of its 20 m view: stays put
-            try
-            {
-                var cleared = _host.Call("world/clear_hostiles", new { radius = 50 });
-                Assert.Equal(2, (int)cleared["removed"]);
-                Assert.Equal(2, (int)cleared["kinds"]!["Greyling"]);
-                Assert.Equal(1, (int)cleared["bossesLeft"]);
-                var left = _host.Call("player/find_nearby_prefabs", new { name = "", radius = 50 })["objects"]!.Select(o => (int)o["instanceId"]).ToList();
-                Assert.Contains(boar[0], left);
-                Assert.Contains(tame[0], left);
-                Assert.Contains(boss[0], left);
-                Assert.DoesNotContain(wild[0], left);
-                var all = _host.Call("world/clear_hostiles", new { radius = 50, includeBosses = true });
-                Assert.Equal(1, (int)all["kinds"]!["Eikthyr"]);
-                Assert.Equal(0, (int)all["bossesLeft"]);
-            }
-            finally { Remove(boar.Concat(wild).Concat(tame).Concat(boss).ToArray()); }
-        });
+            var cleared = _host.Call("world/clear_hostiles", new { radius = 50 });
+            Assert.Equal(2, (int)cleared["removed"]);
+            Assert.Equal(2, (int)cleared["kinds"]!["Greyling"]);
+            Assert.Equal(1, (int)cleared["bossesLeft"]);
+            var left = _host.Call("player/find_nearby_prefabs", new { name = "", radius = 50 })["objects"]!.Select(o => (int)o["instanceId"]).ToList();
+            Assert.Contains(boar[0], left);
+            Assert.Contains(tame[0], left);
+            Assert.Contains(boss[0], left);
+            Assert.DoesNotContain(wild[0], left);
+            var all = _host.Call("world/clear_hostiles", new { radius = 50, includeBosses = true });
+            Assert.Equal(1, (int)all["kinds"]!["Eikthyr"]);
+            Assert.Equal(0, (int)all["bossesLeft"]);
+        }
+        finally { Remove(boar.Concat(wild).Concat(tame).Concat(boss).ToArray()); }
     }
 
     [Fact]
     public void KeepClear_RemovesNewHostilesUntilSwitchedOff()
     {
         _host.AtSpawn(-200, -200);
-        WithGod(() =>
+        var first = Array.Empty<int>();
+        try
         {
-            var first = Array.Empty<int>();
-            try
-            {
-                var on = _host.Call("world/keep_clear", new { on = true, every = 2 })["keepClear"]!;
-                int start = (int)on["removedSoFar"];
-                first = Spawn(new { name = "Greyling", amount = 2 });
-                var status = _host.Until("world/status", null, s => (int)s["keepClear"]!["removedSoFar"] >= start + 2, 5);
-                Assert.True((bool)status["keepClear"]!["on"]);
-                Assert.Equal(start + 2, (int)status["keepClear"]!["removedSoFar"]);
-            }
-            finally
-            {
-                Assert.False((bool)_host.Call("world/keep_clear", new { on = false })["keepClear"]!["on"]);
-                if (first.Length > 0) Remove(first);
-            }
-            var ids = Spawn(new { name = "Greyling" });
-            try
-            {
-                Thread.Sleep(2200);
-                Assert.True(Ok(_host.Call("debug/inspect_object", new { instanceId = ids[0] })));
-            }
-            finally { Remove(ids); }
-        });
+            var on = _host.Call("world/keep_clear", new { on = true, every = 2 })["keepClear"]!;
+            int start = (int)on["removedSoFar"];
+            first = Spawn(new { name = "Greyling", amount = 2 });
+            var status = _host.Until("world/status", null, s => (int)s["keepClear"]!["removedSoFar"] >= start + 2, 5);
+            Assert.True((bool)status["keepClear"]!["on"]);
+            Assert.Equal(start + 2, (int)status["keepClear"]!["removedSoFar"]);
+        }
+        finally
+        {
+            Assert.False((bool)_host.Call("world/keep_clear", new { on = false })["keepClear"]!["on"]);
+            if (first.Length > 0) Remove(first);
+        }
+        var ids = Spawn(new { name = "Greyling" });
+        try
+        {
+            Thread.Sleep(2200);
+            Assert.True(Ok(_host.Call("debug/inspect_object", new { instanceId = ids[0] })));
+        }
+        finally { Remove(ids); }
     }
 
     [Fact]

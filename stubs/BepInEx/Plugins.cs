@@ -44,6 +44,7 @@ namespace BepInEx
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         public ConfigFile Config { get; }
+        public PluginInfo Info { get; }
 
         protected BaseUnityPlugin()
         {
@@ -51,6 +52,7 @@ namespace BepInEx
             PluginInfo info = Bootstrap.Chainloader.BeingLoaded
                 ?? throw new InvalidOperationException($"{GetType().FullName} is loaded only through the Chainloader.");
             Bootstrap.Chainloader.BeingLoaded = null;   // taken by this plug-in only
+            Info = info;
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.Metadata.GUID + ".cfg"), false, info.Metadata);
         }
     }
