@@ -50,9 +50,10 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
+        // The types items/find names to its callers, and those the world's items have.
         public enum ItemType
         {
-            Material, Consumable, OneHandedWeapon, Shield, Helmet, Chest, Legs, Torch, Shoulder, Tool,
+            Material, Consumable, OneHandedWeapon, TwoHandedWeapon, Bow, Shield, Helmet, Chest, Legs, Shoulder, Ammo, Torch, Tool,
         }
 
         public class SharedData
