@@ -5,10 +5,12 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using ValAgentBridge;
 
@@ -51,6 +53,25 @@ namespace Example
             FrameLoop.Run(stop);
         }
 
+        /// <summary>
+        /// As GABS again: connects to the bridge with its token (the port opens on the game's first
+        /// frames, so the first tries may be refused) and subscribes to the player/* events.
+        /// </summary>
+        public static async Task<GabpClient> ConnectAsync(BridgeConfig bridge, Action<JObject> onEvent, TimeSpan? timeout = null)
+        {
+            for (var attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    var gabp = await GabpClient.ConnectAsync(bridge.Port, bridge.Token, timeout);
+                    gabp.EventReceived += onEvent;
+                    await gabp.RequestAsync("events/subscribe", new JObject { ["channels"] = new JArray("player/*") });
+                    return gabp;
+                }
+                catch (SocketException) when (attempt < 100) { await Task.Delay(200); }
+            }
+        }
+
         private static string Env(string name) => Environment.GetEnvironmentVariable(name);
 
         private static void SetIfMissing(string name, string value)
@@ -58,7 +79,8 @@ namespace Example
             if (string.IsNullOrEmpty(Env(name))) Environment.SetEnvironmentVariable(name, value);
         }
 
-        private static int FreePort()
+        /// <summary>A loopback port that nothing listens on right now.</summary>
+        public static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

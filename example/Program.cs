@@ -33,9 +33,7 @@ namespace Example
                     while (System.Console.ReadLine() is string line && line.Trim() != "quit") { }
                     return;
                 }
-                using var gabp = await Connect(bridge);
-                gabp.EventReceived += e => Print(e);
-                await gabp.RequestAsync("events/subscribe", new JObject { ["channels"] = new JArray("player/*") });
+                using var gabp = await Host.ConnectAsync(bridge, e => Print(e));
                 System.Console.Error.WriteLine($"Connected to the bridge on 127.0.0.1:{bridge.Port}. Type tool calls (tool/name {{json}}), tools, or quit.");
                 while (System.Console.ReadLine() is string line)
                 {
@@ -64,16 +62,6 @@ namespace Example
             finally
             {
                 stop.Cancel();
-            }
-        }
-
-        /// <summary>The bridge opens its port on the game's first frames, so the first tries may be refused.</summary>
-        private static async Task<GabpClient> Connect(BridgeConfig bridge)
-        {
-            for (var attempt = 0; ; attempt++)
-            {
-                try { return await GabpClient.ConnectAsync(bridge.Port, bridge.Token); }
-                catch (System.Net.Sockets.SocketException) when (attempt < 100) { await Task.Delay(200); }
             }
         }
 

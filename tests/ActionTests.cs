@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.HostFixture;
 
 namespace Tests;
 
@@ -14,7 +15,6 @@ public class ActionTests
     private readonly HostFixture _host;
     public ActionTests(HostFixture host) => _host = host;
 
-    private static bool Ok(JObject answer) => (bool)answer["success"];
     private static double Y(JObject answer) => (double)answer["position"]!["y"];
 
     /// <summary>Teleports there, retrying while the game still refuses (within 2 s of the last one).</summary>
@@ -28,8 +28,6 @@ public class ActionTests
         Assert.True(Ok(spawned), spawned.ToString());
         return (int)spawned["instanceId"];
     }
-
-    private void Remove(params int[] ids) => _host.Call("world/remove_objects", new { ids });
 
     private void Escape() => _host.Call("input/press_key", new { key = "Escape" });
 
@@ -139,7 +137,7 @@ public class ActionTests
         {
             _host.Call("debug/set_value", new { path = "ValAgentBridge.OwnerControl._lastOwnerInput", value = "-1000" });
             CloseMenus();
-            Remove(karve);
+            _host.Remove(karve);
             _host.AtSpawn();
         }
     }
@@ -208,7 +206,7 @@ public class ActionTests
             Assert.Equal("Door", (string)fromRudder["component"]);
             Assert.Equal(new[] { "ShipControlls", "Door" }, fromRudder["parts"]!.Select(p => (string)p));
         }
-        finally { Remove(karve); }
+        finally { _host.Remove(karve); }
     }
 
     [Fact]
@@ -236,7 +234,7 @@ public class ActionTests
             Assert.Equal(32.2, Y(boar));
             Assert.Equal(90, (double)boar["heading"]);
         }
-        finally { Remove(ids.ToArray()); }
+        finally { _host.Remove(ids.ToArray()); }
     }
 
     // Two Karves (5.2 m reach each) need 11.4 m between centres, anything else 0.5 m of reach;
@@ -257,7 +255,7 @@ public class ActionTests
         }
         finally
         {
-            Remove(ids.ToArray());
+            _host.Remove(ids.ToArray());
             _host.AtSpawn();
         }
     }

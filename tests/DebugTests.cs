@@ -8,6 +8,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using ValAgentBridge;
 using Xunit;
+using static Tests.HostFixture;
 
 namespace Tests;
 
@@ -18,7 +19,6 @@ public class DebugTests
     private readonly HostFixture _host;
     public DebugTests(HostFixture host) => _host = host;
 
-    private static bool Ok(JObject answer) => (bool)answer["success"];
     private static string Error(JObject answer) => (string)answer["error"];
 
     private JObject Run(string script, string detail = "full") =>
@@ -246,7 +246,7 @@ public class DebugTests
         finally
         {
             var left = _host.Call("player/find_nearby_prefabs", new { name = "Greyling" })["objects"]!.Select(o => (int)o["instanceId"]).ToArray();
-            if (left.Length > 0) _host.Call("world/remove_objects", new { ids = left });
+            if (left.Length > 0) _host.Remove(left);
             _host.Call("player/set_protection", new { god = "false", ghost = "false" });
         }
     }

@@ -26,17 +26,15 @@ public sealed class HostFixture : IDisposable
         Port = bridge.Port;
         Token = bridge.Token;
         new Thread(() => Host.RunGame(_stop.Token)) { IsBackground = true, Name = "game" }.Start();
-        for (var attempt = 0; Gabp == null; attempt++)
-        {
-            try { Gabp = GabpClient.ConnectAsync(bridge.Port, bridge.Token, TimeSpan.FromSeconds(90)).GetAwaiter().GetResult(); }
-            catch (System.Net.Sockets.SocketException) when (attempt < 100) { Thread.Sleep(100); }
-        }
-        Gabp.EventReceived += e => Events.Enqueue(e);
-        Gabp.RequestAsync("events/subscribe", new JObject { ["channels"] = new JArray("player/*") }).Wait();
+        Gabp = Host.ConnectAsync(bridge, Events.Enqueue, TimeSpan.FromSeconds(90)).GetAwaiter().GetResult();
         WaitPhase("main_menu");
         Call("ui/click", new { label = "Start" });
         WaitPhase("in_world");
     }
+
+    public static bool Ok(JObject answer) => (bool)answer["success"];
+
+    public void Remove(params int[] ids) => Call("world/remove_objects", new { ids });
 
     /// <summary>A tool's result; a GABP error answer throws.</summary>
     public JObject Call(string tool, object args = null) =>

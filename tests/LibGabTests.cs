@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Example;
 using Lib.GAB;
@@ -68,11 +66,7 @@ public class LibGabTests
 
     private static GabpServer StartServer()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var server = Gabp.CreateServerWithExternalConfig("Game", "1.0", port, "secret", "game-1");
+        var server = Gabp.CreateServerWithExternalConfig("Game", "1.0", Host.FreePort(), "secret", "game-1");
         ((ToolRegistry)server.Tools).RegisterToolsFromInstance(new Sample());
         server.Events.RegisterChannel("player/death", "deaths");
         server.StartAsync().Wait(Wait);

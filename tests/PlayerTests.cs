@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.HostFixture;
 
 namespace Tests;
 
@@ -15,7 +16,6 @@ public class PlayerTests
     private readonly HostFixture _host;
     public PlayerTests(HostFixture host) => _host = host;
 
-    private static bool Ok(JObject answer) => (bool)answer["success"];
 
     [Fact]
     public void Status_GoesFromMainMenuThroughLoadingToInWorld()
@@ -169,7 +169,7 @@ public class PlayerTests
         Assert.Equal(63, (double)placed["position"]!["z"]);
         Assert.Equal(1, (int)_host.Call("player/give_item", new { name = "Wood", amount = 1 })["total"] - 1);
         Assert.Contains("world/spawn_object", (string)_host.Call("player/place_piece", new { name = "Wood" })["error"]);
-        _host.Call("world/remove_objects", new { ids = new[] { (int)placed["instanceId"] } });
+        _host.Remove((int)placed["instanceId"]);
         _host.TakeAll("$item_wood");
     }
 

@@ -47,7 +47,7 @@ public class StartTests
     public void BridgeFile_StartsTheServerOnItsPort_AndANullFileFails()
     {
         var file = Path.GetTempFileName();
-        var port = FreePort();
+        var port = Host.FreePort();
         File.WriteAllText(file, $"{{\"port\":{port},\"token\":\"t\",\"gameId\":\"g\"}}");
         Assert.Contains($"GABP server listening on 127.0.0.1:{port}", RunExample("", file, "listening on"));
         File.WriteAllText(file, "null");
@@ -95,15 +95,6 @@ public class StartTests
         Assert.Equal((long)log["last"], seqs.Last());
         var mods = _host.Call("mods/list")["mods"]!.Select(m => (string)m["name"]).ToList();
         Assert.Equal(new[] { "ExampleMod", "ValAgentBridge" }, mods);
-    }
-
-    private static int FreePort()
-    {
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     /// <summary>Runs the example as its own process until its log says <paramref name="until"/>; returns the log.</summary>

@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using ValAgentBridge.Tools;
 using Xunit;
+using static Tests.HostFixture;
 
 namespace Tests;
 
@@ -17,7 +18,6 @@ public class UiInputTests
     private readonly HostFixture _host;
     public UiInputTests(HostFixture host) => _host = host;
 
-    private static bool Ok(JObject answer) => (bool)answer["success"];
     private string Menu() => (string)_host.Call("world/status")["menu"];
     private static string[] Labels(JObject list) => list["controls"]!.Select(c => (string)c["label"]).ToArray();
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Tests.HostFixture;
 
 namespace Tests;
 
@@ -15,7 +16,6 @@ public class WorldTests
     private readonly HostFixture _host;
     public WorldTests(HostFixture host) => _host = host;
 
-    private static bool Ok(JObject answer) => (bool)answer["success"];
 
     private double NetTime() => (double)_host.Call("debug/inspect", new { path = "ZNet.instance.m_netTime" })["value"];
 
@@ -28,8 +28,6 @@ public class WorldTests
         Assert.True(Ok(answer), answer.ToString());
         return answer["spawned"]!.Select(s => (int)s["instanceId"]).ToArray();
     }
-
-    private void Remove(params int[] ids) => _host.Call("world/remove_objects", new { instanceIds = ids });
 
     [Fact]
     public void FindItems_FiltersSortsAndNamesTheChoices()
@@ -71,7 +69,7 @@ public class WorldTests
             Assert.False((bool)_host.Call("debug/inspect", new { path = "Terminal.m_cheat" })["value"]);
             Assert.Equal(2, (double)_host.Call("player/find_nearby_prefabs", new { name = "Boar", radius = 5 })["objects"]![0]!["distance"], 1);
         }
-        finally { if (Ok(ran)) Remove(_host.Nearby("Boar", 5)); }
+        finally { if (Ok(ran)) _host.Remove(_host.Nearby("Boar", 5)); }
         Assert.Contains("console/set_devcommands", (string)_host.Call("console/run_command", new { command = "devcommands" })["error"]);
         Assert.Contains("not a console command", (string)_host.Call("console/run_command", new { command = "nosuch" })["error"]);
         Assert.False(Ok(_host.Call("console/run_command", new { command = " " })));
@@ -245,10 +243,10 @@ public class WorldTests
             Assert.Equal(10, (int)answer["level"]);
             Assert.Equal(10, Level(ids[0]));
         }
-        finally { Remove(ids); }
+        finally { _host.Remove(ids); }
         var low = Spawn(new { name = "Boar", amount = 0, level = 0 });
         try { Assert.Single(low); Assert.Equal(1, Level(low[0])); }
-        finally { Remove(low); }
+        finally { _host.Remove(low); }
     }
 
     [Fact]
@@ -274,7 +272,7 @@ public class WorldTests
             Assert.Equal(1, (int)all["kinds"]!["Eikthyr"]);
             Assert.Equal(0, (int)all["bossesLeft"]);
         }
-        finally { Remove(boar.Concat(wild).Concat(tame).Concat(boss).ToArray()); }
+        finally { _host.Remove(boar.Concat(wild).Concat(tame).Concat(boss).ToArray()); }
     }
 
     [Fact]
@@ -294,7 +292,7 @@ public class WorldTests
         finally
         {
             Assert.False((bool)_host.Call("world/keep_clear", new { on = false })["keepClear"]!["on"]);
-            if (first.Length > 0) Remove(first);
+            if (first.Length > 0) _host.Remove(first);
         }
         var ids = Spawn(new { name = "Greyling" });
         try
@@ -302,7 +300,7 @@ public class WorldTests
             Thread.Sleep(2200);
             Assert.True(Ok(_host.Call("debug/inspect_object", new { instanceId = ids[0] })));
         }
-        finally { Remove(ids); }
+        finally { _host.Remove(ids); }
     }
 
     [Fact]

@@ -132,20 +132,17 @@ public class Terminal : MonoBehaviour
     }
 }
 
-// The console window: F5 opens it, Enter runs the typed line.
+// The console window: F5 opens it, Escape closes it.
 public class Console : Terminal
 {
     public static Console instance;
     private GameObject m_root;
-    private TextMeshProUGUI m_input;
-    private string m_typed = "";
 
     private void Awake()
     {
         instance = this;
         m_root = Ui.Panel(transform, "ConsoleRoot", false);
         m_output = Ui.Text(m_root.transform, "Output", "");
-        m_input = Ui.Text(m_root.transform, "Input", "> ");
     }
 
     private void OnDestroy()
@@ -155,24 +152,7 @@ public class Console : Terminal
 
     public static bool IsVisible() => instance != null && instance.m_root != null && instance.m_root.activeSelf;
 
-    internal void SetVisible(bool visible)
-    {
-        m_root.SetActive(visible);
-        m_typed = "";
-        m_input.text = "> ";
-    }
-
-    private void Update()
-    {
-        if (!IsVisible()) return;
-        bool enter = Typing.Read(ref m_typed, 200);
-        m_input.text = "> " + m_typed;
-        if (!enter) return;
-        string line = m_typed;
-        m_typed = "";
-        m_input.text = "> ";
-        TryRunCommand(line);
-    }
+    internal void SetVisible(bool visible) => m_root.SetActive(visible);
 }
 
 // The chat: Enter gives it the keys, Escape takes them back (nothing typed is read here).

@@ -48,35 +48,6 @@ internal static class Ui
     }
 }
 
-// Letters, digits and a few signs typed this frame into a text; true when Enter was pressed.
-internal static class Typing
-{
-    private static List<(Key key, char lower, char upper)> s_keys;
-
-    public static bool Read(ref string text, int maxLength)
-    {
-        var kb = Keyboard.current;
-        if (kb == null) return false;
-        s_keys ??= Keys();
-        bool shift = kb.leftShiftKey.isPressed || kb[Key.RightShift].isPressed;
-        foreach (var (key, lower, upper) in s_keys)
-            if (kb[key].wasPressedThisFrame && text.Length < maxLength) text += shift ? upper : lower;
-        if (kb[Key.Backspace].wasPressedThisFrame && text.Length > 0) text = text.Substring(0, text.Length - 1);
-        return kb.enterKey.wasPressedThisFrame || kb[Key.NumpadEnter].wasPressedThisFrame;
-    }
-
-    private static List<(Key, char, char)> Keys()
-    {
-        var keys = new List<(Key, char, char)>();
-        for (char c = 'A'; c <= 'Z'; c++) keys.Add((Enum.Parse<Key>(c.ToString()), char.ToLowerInvariant(c), c));
-        for (char c = '0'; c <= '9'; c++) keys.Add((Enum.Parse<Key>("Digit" + c), c, c));
-        keys.Add((Key.Space, ' ', ' '));
-        keys.Add((Key.Minus, '-', '_'));
-        keys.Add((Key.Period, '.', '.'));
-        return keys;
-    }
-}
-
 public class Localization
 {
     private static Localization s_instance;
@@ -164,7 +135,6 @@ public class Minimap : MonoBehaviour
     private float m_largeZoom = 0.1f;
     private Vector3 m_mapOffset = Vector3.zero;
     private GameObject m_largeRoot;
-    private TextMeshProUGUI m_info;
     private bool m_dragging;
     private Vector2 m_lastMouse;
 
@@ -172,7 +142,6 @@ public class Minimap : MonoBehaviour
     {
         instance = this;
         m_largeRoot = Ui.Panel(transform, "large", false);
-        m_info = Ui.Text(m_largeRoot.transform, "MapInfo", "");
     }
 
     private void OnDestroy()
@@ -217,9 +186,6 @@ public class Minimap : MonoBehaviour
             }
             else m_dragging = false;
         }
-        var player = Player.m_localPlayer;
-        Vector3 center = (player != null ? player.transform.position : Vector3.zero) + m_mapOffset;
-        m_info.text = $"Map centre {center.x:0}, {center.z:0}  zoom {m_largeZoom:0.###}";
     }
 }
 
@@ -327,16 +293,13 @@ public class Menu : MonoBehaviour
     }
 }
 
-// A text box for naming something (a portal's tag): typed keys go in, Enter or OK sets it.
+// A text box for naming something (a portal's tag), showing the name it has.
 public class TextInput : MonoBehaviour
 {
     public static TextInput instance;
     private GameObject m_panel;
     private TextMeshProUGUI m_topic;
     private TextMeshProUGUI m_field;
-    private string m_text = "";
-    private int m_maxLength;
-    private Action<string> m_done;
 
     private void Awake()
     {
@@ -344,7 +307,6 @@ public class TextInput : MonoBehaviour
         m_panel = Ui.Panel(transform, "panel", false);
         m_topic = Ui.Text(m_panel.transform, "Topic", "");
         m_field = Ui.Text(m_panel.transform, "Field", "");
-        Ui.Button(m_panel.transform, "OK", "$menu_ok", Confirm);
         Ui.Button(m_panel.transform, "Cancel", "$menu_cancel", Hide);
     }
 
@@ -355,37 +317,14 @@ public class TextInput : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_panel != null && instance.m_panel.activeSelf;
 
-    internal void RequestText(string topic, string text, int maxLength, Action<string> done)
+    internal void RequestText(string topic, string text)
     {
         m_topic.text = Localization.instance.Localize(topic);
-        m_text = text ?? "";
-        m_field.text = m_text;
-        m_maxLength = maxLength;
-        m_done = done;
+        m_field.text = text ?? "";
         m_panel.SetActive(true);
     }
 
-    internal void Hide()
-    {
-        m_panel.SetActive(false);
-        m_done = null;
-    }
-
-    private void Confirm()
-    {
-        var done = m_done;
-        string text = m_text;
-        Hide();
-        done?.Invoke(text);
-    }
-
-    private void Update()
-    {
-        if (!IsVisible()) return;
-        bool enter = Typing.Read(ref m_text, m_maxLength);
-        m_field.text = m_text;
-        if (enter) Confirm();
-    }
+    internal void Hide() => m_panel.SetActive(false);
 }
 
 // The trader's window (no trader stands in this world, so it stays closed).
@@ -406,7 +345,6 @@ public class StoreGui : MonoBehaviour
     }
 
     public static bool IsVisible() => instance != null && instance.m_root != null && instance.m_root.activeSelf;
-    internal void Hide() => m_root.SetActive(false);
 }
 
 // The window that shows a long text (no rune stone in this world opens it).
@@ -427,7 +365,6 @@ public class TextViewer : MonoBehaviour
     }
 
     public bool IsVisible() => m_root != null && m_root.activeSelf;
-    internal void Hide() => m_root.SetActive(false);
 }
 
 // A yes/no question on top of everything.

@@ -98,7 +98,7 @@ public class TeleportWorld : MonoBehaviour, Interactable, Hoverable
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || user != Player.m_localPlayer || TextInput.instance == null) return false;
-        TextInput.instance.RequestText("$piece_portal_tag", m_tag, 10, text => m_tag = text.Trim());
+        TextInput.instance.RequestText("$piece_portal_tag", m_tag);
         return true;
     }
 
@@ -122,18 +122,15 @@ public class TeleportWorld : MonoBehaviour, Interactable, Hoverable
     }
 }
 
-// A boat: floats, carries who stands on it, and is steered from its rudder (W/S set the sail,
-// A/D turn).
+// A boat: floats, carries who stands on it, and is steered from its rudder (W/S set the sail).
 public class Ship : MonoBehaviour
 {
     public static readonly List<Ship> Instances = new List<Ship>();
     private const float SpeedPerStep = 2.5f;
-    private const float TurnSpeed = 30f;
 
     public BoxCollider m_floatCollider;
     private ShipControlls m_controls;
     private int m_throttle;
-    private float m_turn;
     private float m_speed;
 
     private void Awake()
@@ -161,18 +158,15 @@ public class Ship : MonoBehaviour
         return Mathf.Abs(local.x) <= half.x && Mathf.Abs(local.z) <= half.z && local.y >= -half.y && local.y <= 3f;
     }
 
-    // The driver's keys: W and S step the sail up and down, A and D turn while held.
+    // The driver's keys: W and S step the sail up and down.
     private void Update()
     {
         var driver = m_controls != null ? m_controls.m_user : null;
         var kb = Keyboard.current;
-        m_turn = 0f;
         if (driver == null) { m_throttle = 0; return; }
         if (driver != Player.m_localPlayer || kb == null || Game.InputBlocked()) return;
         if (kb.wKey.wasPressedThisFrame) m_throttle = Mathf.Min(3, m_throttle + 1);
         if (kb.sKey.wasPressedThisFrame) m_throttle = Mathf.Max(-1, m_throttle - 1);
-        if (kb.aKey.isPressed) m_turn -= TurnSpeed;
-        if (kb.dKey.isPressed) m_turn += TurnSpeed;
     }
 
     private void FixedUpdate()
@@ -182,7 +176,6 @@ public class Ship : MonoBehaviour
         bool afloat = Floating.GetLiquidLevel(pos) > -1000f;
         if (!afloat) m_throttle = 0;
         m_speed = afloat ? Mathf.MoveTowards(m_speed, m_throttle * SpeedPerStep, 1.5f * dt) : 0f;
-        if (m_turn != 0f && afloat) transform.rotation = Quaternion.Euler(0f, transform.rotation.eulerAngles.y + m_turn * dt, 0f);
         Vector3 step = transform.forward * (m_speed * dt);
         if (step.sqrMagnitude <= 0f) return;
         var riders = Player.GetAllPlayers().Where(p => p != null && !p.IsAttached() && IsOnDeck(p.transform.position)).ToList();

@@ -244,9 +244,6 @@ public class Game : MonoBehaviour
     internal static Game instance;
     private static bool s_paused;
     private static float s_timeScale = 1f;
-    private static float s_fadeFrom = 1f;
-    private static float s_fadeTime;
-    private static float s_fadeElapsed;
 
     private float m_spawnAt;
     private Inventory m_keptInventory;
@@ -269,7 +266,6 @@ public class Game : MonoBehaviour
     {
         s_paused = false;
         s_timeScale = 1f;
-        s_fadeTime = 0f;
         Time.timeScale = 1f;
     }
 
@@ -287,25 +283,15 @@ public class Game : MonoBehaviour
         Time.timeScale = s_timeScale;
     }
 
-    // Moves the game speed to timeScale over fadeTime seconds of real time (at once for 0).
+    // Sets the game speed (kept while paused); the plug-in only asks for it at once (fadeTime 0).
     public static void FadeTimeScale(float timeScale, float fadeTime)
     {
-        s_fadeFrom = s_paused ? s_timeScale : Time.timeScale;
         s_timeScale = Mathf.Max(0f, timeScale);
-        s_fadeTime = Mathf.Max(0f, fadeTime);
-        s_fadeElapsed = 0f;
-        if (!s_paused && s_fadeTime <= 0f) Time.timeScale = s_timeScale;
+        if (!s_paused) Time.timeScale = s_timeScale;
     }
 
     private void Update()
     {
-        if (!s_paused && s_fadeTime > 0f)
-        {
-            s_fadeElapsed += Time.unscaledDeltaTime;
-            float t = Mathf.Clamp01(s_fadeElapsed / s_fadeTime);
-            Time.timeScale = Mathf.Lerp(s_fadeFrom, s_timeScale, t);
-            if (t >= 1f) s_fadeTime = 0f;
-        }
         if (Player.m_localPlayer == null && m_spawnAt > 0f && Time.unscaledTime >= m_spawnAt) SpawnPlayer();
         HandleKeys();
     }
@@ -352,8 +338,7 @@ public class Game : MonoBehaviour
     // Whether one of the game's windows takes the keyboard and mouse from the character.
     internal static bool InputBlocked() =>
         Menu.IsVisible() || InventoryGui.IsVisible() || Minimap.IsOpen() || TextInput.IsVisible() || global::Console.IsVisible()
-        || (Chat.instance != null && Chat.instance.HasFocus()) || UnifiedPopup.IsVisible() || StoreGui.IsVisible()
-        || (TextViewer.instance != null && TextViewer.instance.IsVisible());
+        || (Chat.instance != null && Chat.instance.HasFocus()) || UnifiedPopup.IsVisible();
 
     // Escape closes the front-most window, or else toggles the menu; Tab the inventory, M the
     // map, F5 the console, Enter the chat.
@@ -369,8 +354,6 @@ public class Game : MonoBehaviour
             else if (Chat.instance != null && Chat.instance.HasFocus()) Chat.instance.SetFocus(false);
             else if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
             else if (Minimap.IsOpen()) Minimap.instance.SetOpen(false);
-            else if (StoreGui.IsVisible()) StoreGui.instance.Hide();
-            else if (TextViewer.instance != null && TextViewer.instance.IsVisible()) TextViewer.instance.Hide();
             else if (Menu.instance != null) Menu.instance.SetVisible(!Menu.IsVisible());
             return;
         }
