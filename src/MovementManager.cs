@@ -41,8 +41,8 @@ namespace ValAgentBridge
 
         public Task<object> StartMoving(Vector3 direction, bool run, float duration)
         {
-            // A second walk replaces the one before it.
-            StopMoving();
+            // A second walk replaces the one before it, whose caller gets its answer now.
+            StopMoving("Replaced by a new move.");
             // A zero direction stays zero, so the character stands still until the time runs out.
             _moveDir = direction.normalized;
             _run = run;
@@ -54,7 +54,8 @@ namespace ValAgentBridge
             return _tcs.Task;
         }
 
-        public void StopMoving()
+        /// <summary>Halts a running walk; with a reason, its caller is answered success=false and the reason.</summary>
+        public void StopMoving(string why = null)
         {
             if (!_isMoving)
                 return;
@@ -65,6 +66,8 @@ namespace ValAgentBridge
                 player.SetMoveDir(Vector3.zero);
                 player.SetRun(false);
             }
+            if (why != null)
+                _tcs?.TrySetResult(new { success = false, message = why });
         }
 
         /// <summary>

@@ -43,7 +43,7 @@ namespace ValAgentBridge
         public Task<object> WalkTo(Vector3 target, bool run, float timeout)
         {
             Stop("Replaced by a new walk.");
-            MovementManager.Instance.StopMoving();
+            MovementManager.Instance.StopMoving("Replaced by player/navigate_to_position.");
             var player = Player.m_localPlayer;
             _target = target;
             _run = run;

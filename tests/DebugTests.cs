@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -54,6 +55,12 @@ public class DebugTests
         var health = (double)_host.Call("player/get_info")["health"];
         Assert.Equal(health, (double)_host.Call("debug/call_method", new { target = "Player.m_localPlayer", method = "GetHealth" })["returned"]);
         Assert.Equal(3, (double)_host.Call("debug/call_method", new { target = "Mathf", method = "Clamp", args = "[5, 0, 3]" })["returned"]);
+        // A Vector3 as [x, y, z] reads the same where the decimal separator is a comma.
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        CultureInfo.DefaultThreadCurrentCulture = comma;
+        try { Assert.Equal(1.5, (double)_host.Call("debug/call_method", new { target = "UnityEngine.Vector3", method = "Distance", args = "[[0, 0, 0], [1.5, 0, 0]]" })["returned"]); }
+        finally { CultureInfo.DefaultThreadCurrentCulture = null; }
 
         var chest = _host.Call("debug/inspect_object", new { instanceId = _host.Nearby("chest") });
         Assert.Contains("Container", chest["allComponents"]!.Select(c => (string)c));

@@ -115,6 +115,13 @@ public class PlayerTests
         Assert.InRange((double)walked["position"]!["z"] - 40, 7.5, 8.5);
         var ran = _host.Call("player/move", new { heading = 90, seconds = 2, run = true });
         Assert.InRange((double)ran["position"]!["x"], 12, 15);
+
+        // A second move answers the first one at once.
+        var first = Task.Run(() => _host.Call("player/move", new { heading = 0, seconds = 3 }));
+        Thread.Sleep(1000);
+        Assert.True(Ok(_host.Call("player/move", new { heading = 180, seconds = 0.5 })));
+        Assert.True(first.Wait(TimeSpan.FromSeconds(2)), "the replaced move got no answer");
+        Assert.Equal("Replaced by a new move.", (string)first.Result["message"]);
     }
 
     [Fact]

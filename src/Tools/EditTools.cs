@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
@@ -158,7 +159,7 @@ namespace ValAgentBridge.Tools
 
       // [1, 2.5, 3] is joined to "1,2.5,3" and parsed as text.
       if (token is JArray array && (type == typeof(Vector3) || type == typeof(Vector2)))
-        return Inspector.ConvertText(string.Join(",", array.Select(n => n.ToString())), type);
+        return Inspector.ConvertText(string.Join(",", array.Select(n => Convert.ToString(n, CultureInfo.InvariantCulture))), type);
 
       return token.ToObject(type);
     }

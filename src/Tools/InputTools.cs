@@ -219,7 +219,7 @@ namespace ValAgentBridge.Tools
         {
           // Refreshed every frame before each step, so the flag stays up 3 frames past the current
           // one while the routine runs.
-          OwnerControl.SimulatingUntilFrame = Time.frameCount + 3;
+          OwnerControl.SimulatingUntilFrame = Math.Max(OwnerControl.SimulatingUntilFrame, Time.frameCount + 3);
           bool more;
           try { more = inner.MoveNext(); }
           catch (Exception ex)
@@ -233,7 +233,7 @@ namespace ValAgentBridge.Tools
       }
       finally
       {
-        OwnerControl.SimulatingUntilFrame = Time.frameCount + 3;
+        OwnerControl.SimulatingUntilFrame = Math.Max(OwnerControl.SimulatingUntilFrame, Time.frameCount + 3);
         // Signalled whether the routine ends or throws, so RunMouse does not wait out its full
         // limit on an error.
         done.Set();

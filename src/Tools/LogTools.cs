@@ -1,3 +1,4 @@
+using System;
 using UnityEngine;
 
 namespace ValAgentBridge.Tools
@@ -13,10 +14,11 @@ namespace ValAgentBridge.Tools
             [Lib.GAB.Tools.ToolParameter(Description = "Only lines whose text or source contains this (optional)")] string filter = "",
             [Lib.GAB.Tools.ToolParameter(Description = "Max lines (default 100)")] int limit = 100)
         {
-            // The limit is held to 1..1000.
+            // 'last' is read before the fetch, so a line logged in between is not skipped; the
+            // newest entry returned can be past it. The limit is held to 1..1000.
+            long last = Recorder.LastLogSeq;
             var lines = Recorder.LogSince(since, level, filter, Mathf.Clamp(limit, 1, 1000));
-            // 'last' is read after the fetch, so it can be higher than the newest entry returned.
-            return new { success = true, last = Recorder.LastLogSeq, count = lines.Count, entries = lines };
+            return new { success = true, last = lines.Count > 0 ? Math.Max(last, lines[lines.Count - 1].seq) : last, count = lines.Count, entries = lines };
         }
 
         [Lib.GAB.Tools.Tool("events/read", Description =
@@ -26,9 +28,11 @@ namespace ValAgentBridge.Tools
             [Lib.GAB.Tools.ToolParameter(Description = "Only this channel, e.g. 'player/death' (optional)")] string channel = "",
             [Lib.GAB.Tools.ToolParameter(Description = "Max events (default 50)")] int limit = 50)
         {
-            // A null channel is treated as empty, and the limit is held to 1..500.
+            // A null channel is treated as empty, and the limit is held to 1..500. 'last' is read
+            // first, as in Read.
+            long last = Recorder.LastEventSeq;
             var events = Recorder.EventsSince(since, channel ?? "", Mathf.Clamp(limit, 1, 500));
-            return new { success = true, last = Recorder.LastEventSeq, count = events.Count, events };
+            return new { success = true, last = events.Count > 0 ? Math.Max(last, events[events.Count - 1].seq) : last, count = events.Count, events };
         }
 
         /// <summary>

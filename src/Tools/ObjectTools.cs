@@ -89,13 +89,15 @@ namespace ValAgentBridge.Tools
                 if (target is Container && InventoryGui.instance != null && d > InventoryGui.instance.m_autoCloseDistance)
                     return Fail($"Too far from {Name(c)}: {d:F1} m; the game closes a chest beyond {InventoryGui.instance.m_autoCloseDistance:F0} m. Walk closer and try again.");
 
+                if (travel && target is not TeleportWorld)
+                    return Fail($"travel works on portals; {Name(c)} is a {target.GetType().Name}.");
+
                 before = Snapshot(player, c);
                 bool ok;
                 string mode;
                 if (travel)
                 {
-                    if (target is not TeleportWorld tw) return Fail($"travel works on portals; {Name(c)} is a {target.GetType().Name}.");
-                    tw.Teleport(player);
+                    ((TeleportWorld)target).Teleport(player);
                     // For travel, success means the player is now teleporting.
                     ok = player.IsTeleporting();
                     mode = "travel";

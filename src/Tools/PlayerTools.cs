@@ -247,7 +247,7 @@ namespace ValAgentBridge.Tools
         {
             if (walk.Wait(TimeSpan.FromSeconds(gameSeconds / Mathf.Max(timeScale, 0.1f) + 10f)))
                 return walk.Result;
-            return Fail("The walk did not end in time (game paused, or replaced by another walk).");
+            return Fail("The walk did not end in time (game paused?).");
         }
 
         [Tool("player/block", Description =

@@ -81,10 +81,11 @@ namespace ValAgentBridge.Tools
                     };
                 }
 
+                bool cheatWas = Terminal.m_cheat;
                 if (usingCheatPath)
                 {
                     // Cheats are switched on only for this one command. The finally block below
-                    // turns them back off even if the command throws.
+                    // puts the switch back as it was even if the command throws.
                     Terminal.m_cheat = true;
                 }
                 List<string> output;
@@ -100,7 +101,7 @@ namespace ValAgentBridge.Tools
                     // Resets only what was set above, so devcommands that was already on stays on.
                     if (usingCheatPath)
                     {
-                        Terminal.m_cheat = false;
+                        Terminal.m_cheat = cheatWas;
                     }
                 }
 
