@@ -134,9 +134,10 @@ namespace ValAgentBridge.Tools
             [ToolParameter(Description = "Max messages (default 30)")] int limit = 30)
         {
             // 'since' is exclusive: passing back 'last' returns only newer messages. The limit is
-            // clamped to 1–200.
+            // clamped to 1–200. 'last' is read first, as in logs/read.
+            long last = Recorder.LastMessageSeq;
             var messages = Recorder.MessagesSince(since, Mathf.Clamp(limit, 1, 200));
-            return new { success = true, last = Recorder.LastMessageSeq, count = messages.Count, messages };
+            return new { success = true, last = messages.Count > 0 ? Math.Max(last, messages[messages.Count - 1].seq) : last, count = messages.Count, messages };
         }
 
         /// <summary>
