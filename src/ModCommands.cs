@@ -49,15 +49,13 @@ namespace ValAgentBridge
             // Some of a plugin's types may fail to load when a mod they depend on
             // isn't installed. The types that did load are still searched, and
             // whatever fails is counted and skipped.
-            foreach (var loc in BepInEx.Bootstrap.Chainloader.PluginInfos.Values
+            foreach (var (plugin, assembly) in BepInEx.Bootstrap.Chainloader.PluginInfos.Values
                          .Where(p => p.Instance != null)
-                         .Select(p => (name: p.Metadata.Name, asm: p.Instance.GetType().Assembly))
-                         .Where(x => x.asm != typeof(ModCommands).Assembly)
-                         .GroupBy(x => x.asm)
+                         .Select(p => (plugin: p.Metadata.Name, assembly: p.Instance.GetType().Assembly))
+                         .Where(x => x.assembly != typeof(ModCommands).Assembly)
+                         .GroupBy(x => x.assembly)
                          .Select(g => g.First()))
             {
-                var plugin = loc.name;
-                var assembly = loc.asm;
                 var notLoaded = 0;
                 // GetTypes throws for the whole assembly when a single type can't load.
                 Type[] types;
@@ -235,7 +233,7 @@ namespace ValAgentBridge
                 var result = method.Invoke(null, values);
 
                 // The caller expects an object, and null takes away its `success`.
-                return result ?? (object)new { success = true };
+                return result ?? new { success = true };
             }, 30000);
         }
 

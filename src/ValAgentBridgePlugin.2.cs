@@ -46,10 +46,9 @@ namespace ValAgentBridge
             try
             {
                 _harmony = new Harmony(ModGUID);
-                var recorderHarmony = _harmony;
                 // Log recording is installed before the config is read and the server is built, so
                 // the log lines written from here on are already kept for the log tools.
-                Optional("Log and message recording", () => Recorder.Install(recorderHarmony));
+                Optional("Log and message recording", () => Recorder.Install(_harmony));
 
                 // If this throws, no server is created, _bridgeUp stays false, and Update never
                 // ticks PlayerEvents.
@@ -95,9 +94,7 @@ namespace ValAgentBridge
                 // publish to channels that already exist.
                 _server.Events.RegisterChannel("player/death", "Player death events");
                 _server.Events.RegisterChannel("player/health_changed", "Player health change events");
-                var harmony = _harmony;
-                var events = _server.Events;
-                Optional("Player events", () => PlayerEvents.Install(harmony, events));
+                Optional("Player events", () => PlayerEvents.Install(_harmony, _server.Events));
 
                 // This is set before the server has started listening. Update ticks PlayerEvents
                 // even if StartAsync later faults.

@@ -163,13 +163,12 @@ public class ControlTools
 
 	private static object ClearNow(float radius, bool includeBosses)
 	{
-		object result = MainThreadDispatcher.RunTool(() =>
+		return MainThreadDispatcher.RunTool(() =>
 		{
-			if (Player.m_localPlayer == null || ZNetScene.instance == null) return (object)new { success = false, error = "Not in a world." };
+			if (Player.m_localPlayer == null || ZNetScene.instance == null) return new { success = false, error = "Not in a world." };
 			var (n, byKind, bossesLeft) = ClearOnMainThread(radius, includeBosses);
-			return (object)new { success = true, removed = n, kinds = byKind, bossesLeft };
+			return new { success = true, removed = n, kinds = byKind, bossesLeft };
 		}, 15000);
-		return result;
 	}
 
 	private static (int n, Dictionary<string, int> byKind, int bossesLeft) ClearOnMainThread(float radius, bool includeBosses)
@@ -187,7 +186,7 @@ public class ControlTools
 			if (c.IsTamed()) continue;                     // your own tame animals
 			// Only creatures the game's AI counts as enemies of the player are removed; others
 			// stay.
-			if (!BaseAI.IsEnemy((Character)player, c)) continue;
+			if (!BaseAI.IsEnemy(player, c)) continue;
 			// Skipped bosses are counted so the answer shows that some were left.
 			if (c.IsBoss() && !includeBosses) { bossesLeft++; continue; }
 			string name = Utils.GetPrefabName(c.gameObject);
@@ -218,7 +217,7 @@ public class ControlTools
 		return MainThreadDispatcher.RunTool(() =>
 		{
 			Player player = Player.m_localPlayer;
-			if (player == null) return (object)new { success = false, error = "Not in a world." };
+			if (player == null) return new { success = false, error = "Not in a world." };
 			var before = new { god = player.InGodMode(), ghost = player.InGhostMode() };
 			if (wantGod != null) player.SetGodMode(wantGod.Value);
 			if (wantGhost != null) player.SetGhostMode(wantGhost.Value);
@@ -235,7 +234,7 @@ public class ControlTools
 					? "Server Devcommands allows god and ghost only while devcommands are on (console/set_devcommands on=true; ask the owner first)"
 					: "another mod keeps it off";
 				Log("player/set_protection: " + string.Join(" and ", missed) + " stayed off: " + blocker);
-				return (object)new
+				return new
 				{
 					success = false,
 					error = $"{string.Join(" and ", missed)} mode stayed off: {blocker}. world/keep_clear keeps creatures away without it.",
@@ -245,7 +244,7 @@ public class ControlTools
 			}
 			if (wantGod != null || wantGhost != null)
 				Log($"player/set_protection: god {after.god}, ghost {after.ghost}");
-			return (object)new { success = true, before, after };
+			return new { success = true, before, after };
 		}, 15000);
 	}
 
@@ -272,13 +271,13 @@ public class ControlTools
 	{
 		return MainThreadDispatcher.RunTool(() =>
 		{
-			if (ZoneSystem.instance == null) return (object)new { success = false, error = "Not in a world." };
+			if (ZoneSystem.instance == null) return new { success = false, error = "Not in a world." };
 			List<ZoneSystem.LocationInstance> all = ZoneSystem.instance.GetLocationList().ToList();
 			if (string.IsNullOrWhiteSpace(name))
 			{
 				var kinds = all.GroupBy(LocName).OrderBy(g => g.Key)
 					.Select(g => new { name = g.Key, count = g.Count() }).ToList();
-				return (object)new { success = true, total = all.Count, types = kinds };
+				return new { success = true, total = all.Count, types = kinds };
 			}
 			// Without a player, distances are measured from the world origin.
 			Vector3 from = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
@@ -286,9 +285,9 @@ public class ControlTools
 			var matches = all.Where(l => LocName(l).IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0)
 				.Select(l => (l, dist: Vector2.Distance(new Vector2(l.m_position.x, l.m_position.z), new Vector2(from.x, from.z))))
 				.OrderBy(m => m.dist).ToList();
-			if (matches.Count == 0) return (object)new { success = false, error = "No place matching '" + name + "'. Call with no name to list the types." };
+			if (matches.Count == 0) return new { success = false, error = "No place matching '" + name + "'. Call with no name to list the types." };
 			// A max below 1 still returns the nearest match.
-			return (object)new
+			return new
 			{
 				success = true,
 				found = matches.Count,
@@ -317,11 +316,11 @@ public class ControlTools
 		return MainThreadDispatcher.RunTool(() =>
 		{
 			Player player = Player.m_localPlayer;
-			if (player == null || ZNetScene.instance == null) return (object)new { success = false, error = "Not in a world." };
+			if (player == null || ZNetScene.instance == null) return new { success = false, error = "Not in a world." };
 			GameObject prefab = ZNetScene.instance.GetPrefab(name);
-			if (prefab == null) return (object)new { success = false, error = "No prefab '" + name + "'. Use znetscene/search_prefabs." };
+			if (prefab == null) return new { success = false, error = "No prefab '" + name + "'. Use znetscene/search_prefabs." };
 			if (prefab.GetComponent<Character>() == null)
-				return (object)new { success = false, error = "'" + name + "' is not a creature. For items use player/give_item." };
+				return new { success = false, error = "'" + name + "' is not a creature. For items use player/give_item." };
 			// Clamped to 1..20 and 1..10; the log and the answer report the clamped values.
 			amount = Mathf.Clamp(amount, 1, 20);
 			level = Mathf.Clamp(level, 1, 10);
@@ -347,7 +346,7 @@ public class ControlTools
 				spawned.Add(new { instanceId = go.GetInstanceID(), position = Vec(pos) });
 			}
 			Log($"world/spawn_creature: {amount} x {name} (level {level}{(tamed ? ", tamed" : "")})");
-			return (object)new { success = true, name, level, spawned };
+			return new { success = true, name, level, spawned };
 		}, 15000);
 	}
 
@@ -376,7 +375,7 @@ public class ControlTools
 				removed++;
 			}
 			Log($"world/remove_objects: removed {removed} of {wanted.Count}");
-			return (object)new { success = true, removed, notFound = wanted.Count - removed };
+			return new { success = true, removed, notFound = wanted.Count - removed };
 		}, 15000);
 	}
 
@@ -386,9 +385,9 @@ public class ControlTools
 		return MainThreadDispatcher.RunTool(() =>
 		{
 			EnvMan env = EnvMan.instance;
-			if (env == null) return (object)new { success = false, error = "Not in a world." };
+			if (env == null) return new { success = false, error = "Not in a world." };
 			EnvSetup current = env.GetCurrentEnvironment();
-			return (object)new
+			return new
 			{
 				success = true,
 				hour = Math.Round(env.GetDayFraction() * 24, 2),
@@ -413,13 +412,13 @@ public class ControlTools
 		return MainThreadDispatcher.RunTool(() =>
 		{
 			EnvMan env = EnvMan.instance;
-			if (env == null || ZNet.instance == null) return (object)new { success = false, error = "Not in a world." };
+			if (env == null || ZNet.instance == null) return new { success = false, error = "Not in a world." };
 			// Any negative hour releases a pinned time, whatever pin says.
 			if (hour < 0)
 			{
 				env.m_debugTimeOfDay = false;
 				Log("env/set_time: time released");
-				return (object)new { success = true, pinned = false, hour = Math.Round(env.GetDayFraction() * 24, 2) };
+				return new { success = true, pinned = false, hour = Math.Round(env.GetDayFraction() * 24, 2) };
 			}
 			// Wraps into one day: 25 becomes 1, and 24 becomes 0.
 			float fraction = Mathf.Repeat(hour, 24) / 24f;
@@ -445,7 +444,7 @@ public class ControlTools
 				ZNet.instance.SetNetTime(target);
 			}
 			Log($"env/set_time: {hour:F1}h{(pin ? " (pinned)" : "")}");
-			return (object)new { success = true, pinned = pin, hour = Math.Round(fraction * 24, 2) };
+			return new { success = true, pinned = pin, hour = Math.Round(fraction * 24, 2) };
 		}, 15000);
 	}
 
@@ -466,19 +465,19 @@ public class ControlTools
 		return MainThreadDispatcher.RunTool(() =>
 		{
 			EnvMan env = EnvMan.instance;
-			if (env == null) return (object)new { success = false, error = "Not in a world." };
+			if (env == null) return new { success = false, error = "Not in a world." };
 			// An empty name clears the forced weather; a non-empty one must match a known weather.
 			if (name.Length > 0)
 			{
 				EnvSetup match = env.m_environments.FirstOrDefault(e => string.Equals(e.m_name, name, StringComparison.OrdinalIgnoreCase));
 				if (match == null)
-					return (object)new { success = false, error = "No weather '" + name + "'. Have: " + string.Join(", ", env.m_environments.Select(e => e.m_name).Distinct()) };
+					return new { success = false, error = "No weather '" + name + "'. Have: " + string.Join(", ", env.m_environments.Select(e => e.m_name).Distinct()) };
 				// Stored with the game's own spelling, though matched case-insensitively.
 				name = match.m_name;
 			}
 			env.m_debugEnv = name;
 			Log("env/set_weather: " + (name.Length == 0 ? "normal" : name));
-			return (object)new { success = true, weather = name.Length == 0 ? "normal" : name };
+			return new { success = true, weather = name.Length == 0 ? "normal" : name };
 		}, 15000);
 	}
 
@@ -487,11 +486,11 @@ public class ControlTools
 	{
 		return MainThreadDispatcher.RunTool(() =>
 		{
-			if (ZNet.instance == null || Player.m_localPlayer == null) return (object)new { success = false, error = "Not in a world." };
+			if (ZNet.instance == null || Player.m_localPlayer == null) return new { success = false, error = "Not in a world." };
 			// Starts the save and returns without waiting for it.
 			ZNet.instance.SaveWorldAndPlayerProfiles();
 			Log("world/save");
-			return (object)new { success = true };
+			return new { success = true };
 		}, 15000);
 	}
 
@@ -507,13 +506,13 @@ public class ControlTools
 		return MainThreadDispatcher.RunTool(() =>
 		{
 			Player player = Player.m_localPlayer;
-			if (player == null) return (object)new { success = false, error = "Not in a world." };
+			if (player == null) return new { success = false, error = "Not in a world." };
 			// A non-null refusal is returned as the answer as it is.
 			var refusal = OwnerControl.Refusal(player, force, "Turning");
 			if (refusal != null) return refusal;
 			PlayerLook.Set(player, heading, tilt);
 			// The reported tilt is limited to -80..80, the tool's stated range.
-			return (object)new { success = true, heading, tilt = Math.Max(-80f, Math.Min(80f, tilt)) };
+			return new { success = true, heading, tilt = Math.Max(-80f, Math.Min(80f, tilt)) };
 		}, 15000);
 	}
 
@@ -522,7 +521,7 @@ public class ControlTools
 		l.m_location?.m_prefabName ?? l.m_location?.m_name ?? "?";
 
 	private static object Pos(Player player) =>
-		player == null ? null : (object)Vec(player.transform.position);
+		player == null ? null : Vec(player.transform.position);
 	/// <summary>
 	/// Rounded to 0.1 m for the answer.
 	/// </summary>
@@ -655,7 +654,7 @@ public class ControlTools
 					}
 					// Any non-null answer ends the wait. Without a player, the text "no player" is
 					// returned as the position.
-					return (object)(Pos(p) ?? (object)"no player");
+					return Pos(p) ?? "no player";
 				}, 5000);
 			}
 			catch (TimeoutException) { continue; }

@@ -59,7 +59,7 @@ namespace ValAgentBridge.Tools
         // Blank or whitespace args count as no arguments. JSON that is not an array, such as an
         // object, fails to parse and is reported here.
         try { argList = JArray.Parse(string.IsNullOrWhiteSpace(args) ? "[]" : args); }
-        catch (Exception ex) { return new { success = false, error = "args is not a JSON array: " + ex.Message } as object; }
+        catch (Exception ex) { return new { success = false, error = "args is not a JSON array: " + ex.Message }; }
 
         Inspector.PathEnd end = Inspector.ResolvePath(target, out string why);
         if (end == null) return new { success = false, error = why };

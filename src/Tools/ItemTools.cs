@@ -58,7 +58,7 @@ namespace ValAgentBridge.Tools
                 // The limit is held to 1..200, so 0 or a negative value still shows one item and
                 // 500 shows 200.
                 var shown = sorted.Take(Mathf.Clamp(limit, 1, 200))
-                    .Select(x => (object)Summary(x.prefab, x.display, x.drop.m_itemData))
+                    .Select(x => Summary(x.prefab, x.display, x.drop.m_itemData))
                     .ToList();
 
                 return new { success = true, matches = items.Count, shown = shown.Count, items = shown };

@@ -58,7 +58,7 @@ namespace ValAgentBridge.Tools
                         type = e.SettingType.Name,
                         description = e.Description?.Description
                     }).ToList();
-                return (object)new { success = true, mod = plugin.Metadata.Name, file = config.ConfigFilePath, count = settings.Count, entries = settings };
+                return new { success = true, mod = plugin.Metadata.Name, file = config.ConfigFilePath, count = settings.Count, entries = settings };
             }, 15000);
         }
 
@@ -95,7 +95,7 @@ namespace ValAgentBridge.Tools
                 // before "10" with value "abc" gives after "10" and accepted false; value "10"
                 // gives accepted true. A no-op written in another form, such as "1.0" for a stored
                 // "1", also reports false.
-                return (object)new { success = true, mod = plugin.Metadata.Name, section = def.Section, key = def.Key, before, after, accepted = after != before || after == value };
+                return new { success = true, mod = plugin.Metadata.Name, section = def.Section, key = def.Key, before, after, accepted = after != before || after == value };
             }, 15000);
         }
 
@@ -147,7 +147,7 @@ namespace ValAgentBridge.Tools
                     return new { success = true, path, type = end.OwnerType.FullName, value = DescribeStatics(end.OwnerType, depth) };
 
                 if (!Inspector.Read(end, out object value, out error)) return new { success = false, error };
-                return (object)new
+                return new
                 {
                     success = true,
                     path,
@@ -189,7 +189,7 @@ namespace ValAgentBridge.Tools
                     .Select(x => new { type = x.type.FullName, child = x.path, fields = Inspector.Describe(x.component, depth, 3000) })
                     .ToList();
 
-                return (object)new
+                return new
                 {
                     success = true,
                     name = go.name,

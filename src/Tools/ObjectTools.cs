@@ -108,7 +108,7 @@ namespace ValAgentBridge.Tools
                     mode = hold ? "hold" : alt ? "alt" : "use";
                 }
                 Log($"player/interact_object: {mode} {Name(c)} ({target.GetType().Name}, instanceId {instanceId}) at {d:F1} m -> {ok}");
-                return (object)new { success = true, target = Name(c), component = target.GetType().Name, parts = candidates, distance = Math.Round(d, 1), returned = ok };
+                return new { success = true, target = Name(c), component = target.GetType().Name, parts = candidates, distance = Math.Round(d, 1), returned = ok };
             }, 15000);
             // Every refusal before Snapshot leaves before null, so those errors return as they
             // are, without the wait below.
@@ -341,7 +341,7 @@ namespace ValAgentBridge.Tools
                 GameObject go = Object.Instantiate(prefab, position, Quaternion.Euler(0f, yaw, 0f));
                 // Repeat folds the yaw into 0..360 for display. For example, -90 becomes 270.
                 Log($"world/spawn_object: {name} at ({position.x:F1}, {position.y:F1}, {position.z:F1}) heading {Mathf.Repeat(yaw, 360f):F0}{(force ? " (forced)" : "")}");
-                return (object)new { success = true, name, instanceId = go.GetInstanceID(), position = Vec(position), heading = Math.Round(Mathf.Repeat(yaw, 360f)), ship = boat, onWater = water0, note };
+                return new { success = true, name, instanceId = go.GetInstanceID(), position = Vec(position), heading = Math.Round(Mathf.Repeat(yaw, 360f)), ship = boat, onWater = water0, note };
             }, 15000);
         }
 

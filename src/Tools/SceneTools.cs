@@ -76,7 +76,7 @@ namespace ValAgentBridge.Tools
                         .ToList();
                     // Budget below zero means some child list was shortened to counts by name to
                     // stay near the size limit.
-                    return (object)new { success = true, scenes = roots, truncated = budget < 0 };
+                    return new { success = true, scenes = roots, truncated = budget < 0 };
                 }
 
                 string warning;
@@ -86,7 +86,7 @@ namespace ValAgentBridge.Tools
                 if (t == null) return new { success = false, error = error };
 
                 var node = Node(t, depth, maxChildren, includeInactive, ref budget);
-                return (object)new
+                return new
                 {
                     success = true,
                     path = PathOf(t),
@@ -183,7 +183,7 @@ namespace ValAgentBridge.Tools
                         stack.Push(t.GetChild(i));
                 }
 
-                return (object)new
+                return new
                 {
                     success = true,
                     warning = warning,
@@ -236,7 +236,7 @@ namespace ValAgentBridge.Tools
                 go.SetActive(active);
                 ValAgentBridgePlugin.ModLogger.LogInfo(
                     $"debug/set_active: {PathOf(t)} (instanceId {go.GetInstanceID()}): {before} -> {go.activeSelf}");
-                return (object)new
+                return new
                 {
                     success = true,
                     path = PathOf(t),

@@ -43,7 +43,7 @@ namespace ValAgentBridge.Tools
             {
                 if (Console.instance == null)
                 {
-                    return (object)new { success = false, error = "The console isn't available (still loading?)", output = new List<string>() };
+                    return new { success = false, error = "The console isn't available (still loading?)", output = new List<string>() };
                 }
 
                 // The first word, lowercased, is the lookup key. For example, "  Spawn Boar 1 1"
@@ -134,7 +134,7 @@ namespace ValAgentBridge.Tools
             {
                 if (Console.instance == null)
                 {
-                    return (object)new { success = false, error = "The console isn't available (still loading?)", before = false, after = false, output = new List<string>() };
+                    return new { success = false, error = "The console isn't available (still loading?)", before = false, after = false, output = new List<string>() };
                 }
 
                 bool before = Terminal.m_cheat;
