@@ -151,14 +151,14 @@ namespace ValAgentBridge
         // or null when it may go ahead. The message tells the agent how to go on.
         public static object Refusal(Player player, bool force, string what)
         {
-            var who = Busy(player, force);
-            if (who == null)
+            var busy = Busy(player, force);
+            if (busy == null)
                 return null;
             return new
             {
                 success = false,
-                ownerInControl = who,
-                error = "Not done: the owner is " + who + ". " + what +
+                ownerInControl = busy,
+                error = "Not done: the owner is " + busy + ". " + what +
                         " would take the character away from them. Ask the owner, then pass force=true to do it anyway.",
             };
         }

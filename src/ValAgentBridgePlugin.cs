@@ -148,8 +148,8 @@ public static class Inspector
             return list;
         }
 
-        var map2 = new Dictionary<string, object?> { ["$type"] = TypeName(type) };
-        if (value is UnityEngine.Object unityObject) { map2["$name"] = unityObject.name; }
+        var members = new Dictionary<string, object?> { ["$type"] = TypeName(type) };
+        if (value is UnityEngine.Object unityObject) { members["$name"] = unityObject.name; }
         List<System.Reflection.FieldInfo> fields;
         try
         {
@@ -159,17 +159,17 @@ public static class Inspector
         }
         catch (Exception e)
         {
-            map2["$fields"] = $"(unreadable: {e.GetBaseException().GetType().Name}: {e.GetBaseException().Message})";
-            return map2;
+            members["$fields"] = $"(unreadable: {e.GetBaseException().GetType().Name}: {e.GetBaseException().Message})";
+            return members;
         }
         foreach (var field in fields)
         {
             object? fieldValue;
             try { fieldValue = field.GetValue(value); }
             catch (Exception e) { fieldValue = $"(error: {e.GetType().Name})"; }
-            map2[CleanName(field.Name)] = Walk(fieldValue, depth - 1, ref budget);
+            members[CleanName(field.Name)] = Walk(fieldValue, depth - 1, ref budget);
         }
-        return map2;
+        return members;
     }
 
     public static IEnumerable<System.Reflection.FieldInfo> InstanceFields(Type type)
@@ -549,7 +549,7 @@ public class MainThreadDispatcher : MonoBehaviour
 
     /// <summary>
     /// Runs <paramref name="work"/> on the main thread and returns its result to the calling thread,
-    /// which is what lets an HttpListener request read or write game objects safely.
+    /// which is what lets a tool call read or write game objects safely.
     /// </summary>
     public static T Run<T>(Func<T> work, int timeoutMs = 10000)
     {

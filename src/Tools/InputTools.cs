@@ -54,10 +54,10 @@ namespace ValAgentBridge.Tools
       holdFrames = Mathf.Clamp(holdFrames, 1, 600);
 
       int releaseFrame;
-      bool input;
+      bool gameControls;
       try
       {
-        (releaseFrame, input) = MainThreadDispatcher.Run(() =>
+        (releaseFrame, gameControls) = MainThreadDispatcher.Run(() =>
         {
           EnsurePatched();
           // Example: at frame 100 with holdFrames 2, down = 101 and up = 103. GetKey is true on
@@ -109,7 +109,7 @@ namespace ValAgentBridge.Tools
       {
         success = true,
         pressed = string.Join("+", all),
-        gameControls = input,
+        gameControls,
         modHotkeys = _patched,
         note = _patchProblem
       };

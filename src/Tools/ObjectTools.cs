@@ -129,15 +129,15 @@ namespace ValAgentBridge.Tools
                 catch (Exception) { /* main thread busy this frame, look again next */ }
             } while (opened == null && DateTime.UtcNow < deadline);
             List<string> messages = Recorder.MessagesSince(mark, 5).Select(m => m.text).ToList();
-            JObject jout = JObject.FromObject(result);
-            jout["opened"] = opened == null ? null : JToken.FromObject(opened);
+            JObject reply = JObject.FromObject(result);
+            reply["opened"] = opened == null ? null : JToken.FromObject(opened);
             if (opened == null)
-                jout["note"] = messages.Count > 0
+                reply["note"] = messages.Count > 0
                     ? "Nothing opened; the game said: " + string.Join(" / ", messages)
-                    : jout.Value<bool>("returned") ? "Used; nothing opened (fine for a door, a lever or a pickup)."
+                    : reply.Value<bool>("returned") ? "Used; nothing opened (fine for a door, a lever or a pickup)."
                     : "Nothing opened and the game refused quietly (out of reach, in use by someone else, or not usable now).";
-            if (messages.Count > 0) jout["messages"] = JToken.FromObject(messages);
-            return jout;
+            if (messages.Count > 0) reply["messages"] = JToken.FromObject(messages);
+            return reply;
         }
 
         /// <summary>
@@ -292,10 +292,10 @@ namespace ValAgentBridge.Tools
                 // water level.
                 float water = liquid > -1000f ? liquid : (ground < ocean ? ocean : float.NaN);
                 // Water counts only when its surface is above the ground under it.
-                bool water0 = !float.IsNaN(water) && water > ground;
+                bool onWater = !float.IsNaN(water) && water > ground;
                 string? note = null;
                 if (!float.IsNaN(y)) position.y = y;
-                else if (boat && water0) position.y = water;
+                else if (boat && onWater) position.y = water;
                 else
                 {
                     // A small lift keeps the object from spawning inside the ground: 0.5 m for
@@ -341,7 +341,7 @@ namespace ValAgentBridge.Tools
                 GameObject go = Object.Instantiate(prefab, position, Quaternion.Euler(0f, yaw, 0f));
                 // Repeat folds the yaw into 0..360 for display. For example, -90 becomes 270.
                 Log($"world/spawn_object: {name} at ({position.x:F1}, {position.y:F1}, {position.z:F1}) heading {Mathf.Repeat(yaw, 360f):F0}{(force ? " (forced)" : "")}");
-                return new { success = true, name, instanceId = go.GetInstanceID(), position = Vec(position), heading = Math.Round(Mathf.Repeat(yaw, 360f)), ship = boat, onWater = water0, note };
+                return new { success = true, name, instanceId = go.GetInstanceID(), position = Vec(position), heading = Math.Round(Mathf.Repeat(yaw, 360f)), ship = boat, onWater, note };
             }, 15000);
         }
 
