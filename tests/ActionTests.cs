@@ -7,7 +7,7 @@ using static Tests.HostFixture;
 
 namespace Tests;
 
-// Issue 5: the player action jobs (protection, look, teleport, interact, spawn_object), owner
+// The player action jobs (protection, look, teleport, interact, spawn_object), owner
 // control and player events, and the rules they rest on.
 [Collection("host")]
 public class ActionTests

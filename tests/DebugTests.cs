@@ -13,7 +13,7 @@ using static Tests.HostFixture;
 
 namespace Tests;
 
-// Issue 7: inspection, scene tree, watches, mods, logs and test scripts.
+// Inspection, scene tree, watches, mods, logs and test scripts.
 [Collection("host")]
 public class DebugTests
 {

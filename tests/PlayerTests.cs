@@ -8,7 +8,7 @@ using static Tests.HostFixture;
 
 namespace Tests;
 
-// Issue 3: the missing own classes (PlayerTools, WorldTools, ZNetSceneTools, NavigationManager)
+// The player, world and prefab tools (PlayerTools, WorldTools, ZNetSceneTools, NavigationManager)
 // and the bundled test scripts.
 [Collection("host")]
 public class PlayerTests

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests;
 
-// Issue 2: the start, the GABP server behind it, the argument check on every tool, logs and mods.
+// The start, the GABP server behind it, the argument check on every tool, logs and mods.
 [Collection("host")]
 public class StartTests
 {

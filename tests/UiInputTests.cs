@@ -11,7 +11,7 @@ using static Tests.HostFixture;
 
 namespace Tests;
 
-// Issue 6: menus, popups and messages (ui/*), simulated keys and mouse (input/*), screenshots.
+// Menus, popups and messages (ui/*), simulated keys and mouse (input/*), screenshots.
 [Collection("host")]
 public class UiInputTests
 {

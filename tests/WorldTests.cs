@@ -8,7 +8,7 @@ using static Tests.HostFixture;
 
 namespace Tests;
 
-// Issue 4: world, environment, time, console and item jobs (ControlTools, TimeTools,
+// World, environment, time, console and item jobs (ControlTools, TimeTools,
 // TerminalTools, ItemTools).
 [Collection("host")]
 public class WorldTests
